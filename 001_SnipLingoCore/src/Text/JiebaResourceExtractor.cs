@@ -3,7 +3,7 @@ using JiebaNet.Segmenter;
 namespace SnipLingo.Core.Text;
 
 /// <summary>
-/// Extracts the jieba dictionary embedded in the jieba-net assembly to a local folder.
+/// Extracts the jieba dictionary (embedded in this assembly from the jieba.NET package) to a local folder.
 /// </summary>
 public static class JiebaResourceExtractor
 {
@@ -23,7 +23,7 @@ public static class JiebaResourceExtractor
             return;
 
         var resourceName = $"JiebaNet.Segmenter.Resources.{EmbeddedResourceName}";
-        using var stream = typeof(JiebaSegmenter).Assembly.GetManifestResourceStream(resourceName)
+        using var stream = typeof(JiebaResourceExtractor).Assembly.GetManifestResourceStream(resourceName)
                            ?? throw new InvalidOperationException($"jieba 内嵌资源缺失: {EmbeddedResourceName}");
         // The marker is written last, so a failed copy leaves no marker and the next call extracts
         // again. The directory must already exist.

@@ -125,7 +125,7 @@ public sealed class OcrCandidateProvider
             {
                 if (alternative != character)
                 {
-                    result.Add(new OcrCandidate(alternative.ToString(), IsShapeSimilar: true));
+                    result.Add(new OcrCandidate(alternative.ToString(), IsReplacement: true));
                 }
             }
         }
@@ -149,7 +149,7 @@ public sealed class OcrCandidateProvider
                     // maxCount limits only the dictionary words; look-alike suggestions are all
                     // added even when they exceed it.
                     if (result.Count >= maxCount) break;
-                    if (seen.Add(word)) result.Add(new OcrCandidate(word, IsShapeSimilar: false));
+                    if (seen.Add(word)) result.Add(new OcrCandidate(word, IsReplacement: false));
                 }
             }
         }

@@ -253,7 +253,7 @@ public sealed class AliyunTranslationClient : ITranslationClient
             cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
         // 1024 * 1024 = 1,048,576 bytes per chunk response.
-        const long maxResponseBytes = 1024L * 1024L;
+        const int maxResponseBytes = 1024 * 1024;
         var responseBytes = await TranslationHttp.ReadContentBytesAsync(
             response.Content,
             maxResponseBytes,

@@ -1,5 +1,3 @@
-using SnipLingo.Core.Cloud;
-
 namespace SnipLingo.Core.Translation;
 
 /// <summary>
@@ -75,10 +73,23 @@ public sealed record TranslationRequest
            $"ContextCount = {Context?.Count ?? 0} }}";
 }
 
+/// <summary>
+/// 调用已配置翻译渠道的文本翻译接口。
+/// </summary>
 public interface ITranslationClient
 {
+    /// <summary>
+    /// 获取该客户端支持的翻译渠道。
+    /// </summary>
     TranslationProviderKind ProviderKind { get; }
 
+    /// <summary>
+    /// 将文本从源语言翻译为指定目标语言。
+    /// </summary>
+    /// <param name="provider">已校验的翻译渠道配置。</param>
+    /// <param name="request">要翻译的源文本、目标语言以及可选术语提示。</param>
+    /// <param name="cancellationToken">用于取消翻译请求的令牌。</param>
+    /// <returns>来自翻译渠道的目标文本。</returns>
     Task<string> TranslateAsync(
         TranslationProvider provider,
         TranslationRequest request,
@@ -98,6 +109,12 @@ public interface ITranslationClient
             new TranslationRequest(text, targetLanguage),
             cancellationToken);
 
+    /// <summary>
+    /// 使用固定无害文本验证翻译渠道是否能连通且通过鉴权。
+    /// </summary>
+    /// <param name="provider">已校验的翻译渠道配置。</param>
+    /// <param name="cancellationToken">用于取消测试请求的令牌。</param>
+    /// <returns>不包含敏感信息的不可变连接结果。</returns>
     Task<ConnectionTestResult> TestConnectionAsync(
         TranslationProvider provider,
         CancellationToken cancellationToken = default);

@@ -1,4 +1,3 @@
-using SnipLingo.Core.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;

@@ -1,39 +1,6 @@
 namespace SnipLingo.Core.Translation;
 
 /// <summary>
-/// 调用已配置翻译渠道的文本翻译接口。
-/// </summary>
-public interface ITranslationClient
-{
-    /// <summary>
-    /// 获取该客户端支持的翻译渠道。
-    /// </summary>
-    TranslationProviderKind ProviderKind { get; }
-
-    /// <summary>
-    /// 将文本从源语言翻译为指定目标语言。
-    /// </summary>
-    /// <param name="provider">已校验的翻译渠道配置。</param>
-    /// <param name="request">要翻译的源文本、目标语言以及可选术语提示。</param>
-    /// <param name="cancellationToken">用于取消翻译请求的令牌。</param>
-    /// <returns>来自翻译渠道的目标文本。</returns>
-    Task<string> TranslateAsync(
-        TranslationProvider provider,
-        TranslationRequest request,
-        CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// 使用固定无害文本验证翻译渠道是否能连通且通过鉴权。
-    /// </summary>
-    /// <param name="provider">已校验的翻译渠道配置。</param>
-    /// <param name="cancellationToken">用于取消测试请求的令牌。</param>
-    /// <returns>不包含敏感信息的不可变连接结果。</returns>
-    Task<ConnectionTestResult> TestConnectionAsync(
-        TranslationProvider provider,
-        CancellationToken cancellationToken = default);
-}
-
-/// <summary>
 /// 可选让 AI 翻译模型参考的近文本上下文。源字段仅用于本次翻译提交，不属于配置持久化。
 /// </summary>
 /// <param name="SourceText">当前输入或选词上下文中的原文；需要调用方在发送前脱敏并限制大小。</param>

@@ -14,23 +14,6 @@ public enum TranslationFailureKind
     Unsupported
 }
 
-public sealed class TranslationException : Exception
-{
-    internal TranslationException(
-        TranslationFailureKind failureKind,
-        string message,
-        HttpStatusCode? statusCode = null,
-        Exception? innerException = null)
-        : base(message, innerException)
-    {
-        FailureKind = failureKind;
-        StatusCode = statusCode;
-    }
-
-    public TranslationFailureKind FailureKind { get; }
-    public HttpStatusCode? StatusCode { get; }
-}
-
 public sealed record ConnectionTestResult(
     bool IsSuccess,
     TranslationFailureKind? FailureKind = null,

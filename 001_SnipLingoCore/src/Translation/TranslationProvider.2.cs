@@ -1,12 +1,6 @@
 namespace SnipLingo.Core.Translation;
 
 /// <summary>
-/// Full-text translation channel. Each sealed record holds the settings of one provider;
-/// its string form hides the credentials.
-/// </summary>
-public abstract record TranslationProvider(TranslationProviderKind Kind);
-
-/// <summary>
 /// Equality is by value over all four settings plus Kind, so two instances with the same keys
 /// compare equal; Region defaults to "cn-north-4" when omitted.
 /// </summary>

@@ -2,6 +2,8 @@ namespace SnipLingo.Core.Translation;
 
 /// <summary>
 /// 翻译服务配置的抽象基类，各具体翻译服务的配置都继承它。
+/// Full-text translation channel. Each sealed record holds the settings of one provider;
+/// its string form hides the credentials.
 /// </summary>
 public abstract record TranslationProvider(TranslationProviderKind Kind);
 

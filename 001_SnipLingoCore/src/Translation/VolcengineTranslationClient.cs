@@ -154,7 +154,7 @@ public sealed class VolcengineTranslationClient : ITranslationClient
         }
         catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
         {
-            throw new TranslationException(TranslationFailureKind.Timeout, "翻译请求超时。", exception: exception);
+            throw new TranslationException(TranslationFailureKind.Timeout, "翻译请求超时。", innerException: exception);
         }
         catch (HttpRequestException exception)
         {
@@ -169,7 +169,7 @@ public sealed class VolcengineTranslationClient : ITranslationClient
         }
         catch (JsonException exception)
         {
-            throw TranslationHttp.InvalidJson(ServicePrefix, exception: exception);
+            throw TranslationHttp.InvalidJson(ServicePrefix, innerException: exception);
         }
     }
 
