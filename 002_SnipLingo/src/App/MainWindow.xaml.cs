@@ -1281,7 +1281,7 @@ public partial class MainWindow : Window
             TranslationProviderKind.MicrosoftTranslator => MicrosoftSubscriptionKeyBox,
             TranslationProviderKind.BaiduGeneral => BaiduAppIdBox,
             TranslationProviderKind.Aliyun => AliyunAccessKeyIdBox,
-            TranslationProviderKind.Huawei => HuaweiAccessKeyBox,
+            TranslationProviderKind.HuaweiCloud => HuaweiAccessKeyBox,
             TranslationProviderKind.Volcengine => VolcengineAccessKeyIdBox,
             TranslationProviderKind.NiuTrans => NiuTransApiKeyBox,
             TranslationProviderKind.Youdao => YoudaoAppKeyBox,
@@ -1492,7 +1492,7 @@ public partial class MainWindow : Window
             return true;
         }
 
-        if (SelectedTranslationProvider == TranslationProviderKind.Huawei)
+        if (SelectedTranslationProvider == TranslationProviderKind.HuaweiCloud)
         {
             if (string.IsNullOrWhiteSpace(HuaweiAccessKeyBox.Password) || string.IsNullOrWhiteSpace(HuaweiSecretKeyBox.Password)
                 || string.IsNullOrWhiteSpace(HuaweiProjectIdBox.Password))
@@ -1717,7 +1717,7 @@ public partial class MainWindow : Window
             TranslationProviderKind.MicrosoftTranslator => MicrosoftTranslatorFields,
             TranslationProviderKind.BaiduGeneral => BaiduGeneralFields,
             TranslationProviderKind.Aliyun => AliyunFields,
-            TranslationProviderKind.Huawei => HuaweiFields,
+            TranslationProviderKind.HuaweiCloud => HuaweiFields,
             TranslationProviderKind.Volcengine => VolcengineFields,
             TranslationProviderKind.NiuTrans => NiuTransFields,
             TranslationProviderKind.Youdao => YoudaoFields,

@@ -925,18 +925,18 @@ internal sealed class AppRuntime : IDisposable
     private ITranslationClient RequireTranslationClient(TranslationProviderKind providerKind) =>
         (providerKind switch
         {
-            TranslationProviderKind.OpenAi => (ITranslationClient?)_openAiTranslationClient,
+            TranslationProviderKind.OpenAiCompatible => (ITranslationClient?)_openAiTranslationClient,
             TranslationProviderKind.TencentCloud => _tencentTranslationClient,
             TranslationProviderKind.MicrosoftTranslator => _microsoftTranslatorClient,
             TranslationProviderKind.BaiduGeneral => _baiduGeneralTranslationClient,
-            TranslationProviderKind.AliyunMachine => _aliyunTranslationClient,
-            TranslationProviderKind.HuaweiMachine => _huaweiTranslationClient,
+            TranslationProviderKind.Aliyun => _aliyunTranslationClient,
+            TranslationProviderKind.HuaweiCloud => _huaweiTranslationClient,
             TranslationProviderKind.Volcengine => _volcengineTranslationClient,
             TranslationProviderKind.NiuTrans => _niuTransTranslationClient,
-            TranslationProviderKind.YoudaoCloud => _youdaoTranslationClient,
-            TranslationProviderKind.IflytekCloud => _iflytekTranslationClient,
+            TranslationProviderKind.Youdao => _youdaoTranslationClient,
+            TranslationProviderKind.Iflytek => _iflytekTranslationClient,
             TranslationProviderKind.GoogleCloud => _googleCloudTranslationClient,
-            TranslationProviderKind.YandexCloud => _yandexTranslationClient,
+            TranslationProviderKind.Yandex => _yandexTranslationClient,
             _ => null
         }) ?? throw new InvalidOperationException("翻译服务尚未初始化。");
 
@@ -950,7 +950,7 @@ internal sealed class AppRuntime : IDisposable
                 credentials.TencentSecretId,
                 credentials.TencentSecretKey,
                 "ap-guangzhou"),
-            TranslationProviderKind.OpenAi => new TranslationEndpoint(
+            TranslationProviderKind.OpenAiCompatible => new TranslationEndpoint(
                 settings.BaseUrl,
                 settings.Model,
                 credentials.OpenAiApiKey),
@@ -960,11 +960,11 @@ internal sealed class AppRuntime : IDisposable
             TranslationProviderKind.BaiduGeneral => new BaiduGeneralTranslationProvider(
                 credentials.BaiduAppId,
                 credentials.BaiduSecretKey),
-            TranslationProviderKind.AliyunMachine => new AliyunTranslationProvider(
+            TranslationProviderKind.Aliyun => new AliyunTranslationProvider(
                 credentials.AliyunAccessKeyId,
                 credentials.AliyunAccessKeySecret,
                 "cn-hangzhou"),
-            TranslationProviderKind.HuaweiMachine => new HuaweiTranslationProvider(
+            TranslationProviderKind.HuaweiCloud => new HuaweiTranslationProvider(
                 credentials.HuaweiAccessKey,
                 credentials.HuaweiSecretKey,
                 credentials.HuaweiProjectId,
@@ -976,16 +976,16 @@ internal sealed class AppRuntime : IDisposable
             TranslationProviderKind.NiuTrans => new NiuTransTranslationProvider(
                 credentials.NiuTransApiKey,
                 credentials.NiuTransAppId),
-            TranslationProviderKind.YoudaoCloud => new YoudaoTranslationProvider(
+            TranslationProviderKind.Youdao => new YoudaoTranslationProvider(
                 credentials.YoudaoAppKey,
                 credentials.YoudaoAppSecret),
-            TranslationProviderKind.IflytekCloud => new IflytekTranslationProvider(
+            TranslationProviderKind.Iflytek => new IflytekTranslationProvider(
                 credentials.IflytekAppId,
                 credentials.IflytekApiKey,
                 credentials.IflytekApiSecret),
             TranslationProviderKind.GoogleCloud => new GoogleCloudTranslationProvider(
                 credentials.GoogleApiKey),
-            TranslationProviderKind.YandexCloud => new YandexTranslationProvider(
+            TranslationProviderKind.Yandex => new YandexTranslationProvider(
                 credentials.YandexApiKey),
             _ => throw new ArgumentOutOfRangeException(nameof(providerKind))
         };
@@ -999,7 +999,7 @@ internal sealed class AppRuntime : IDisposable
     {
         var credentials = SafeReadTranslationCredentials();
         var providers = TranslationRouteResolver.GetConfiguredProviders(Settings, credentials)
-            .Where(provider => provider != TranslationProviderKind.OpenAi)
+            .Where(provider => provider != TranslationProviderKind.OpenAiCompatible)
             .ToList();
         // 后台开放小牛号池时，小牛也作为候选。
         if (_backendClient?.Bootstrap?.NiuTransProxyEnabled == true && !providers.Contains(TranslationProviderKind.NiuTrans))
@@ -1019,7 +1019,7 @@ internal sealed class AppRuntime : IDisposable
     private bool HasAiConfiguration =>
         _backendClient?.Bootstrap?.AiProxyEnabled == true
         || TranslationRouteResolver.IsComplete(
-            TranslationProviderKind.OpenAi,
+            TranslationProviderKind.OpenAiCompatible,
             Settings,
             SafeReadTranslationCredentials());
 
@@ -1400,7 +1400,7 @@ internal sealed class AppRuntime : IDisposable
         var credentials = SafeReadTranslationCredentials();
         var route = TranslationRouteResolver.Resolve(providerKindToUse, Settings, credentials);
         var effectiveProviderKind = route.ProviderKind;
-        var isAi = effectiveProviderKind == TranslationProviderKind.OpenAi;
+        var isAi = effectiveProviderKind == TranslationProviderKind.OpenAiCompatible;
         var translationType = isAi ? TranslationType.AiTranslation : TranslationType.MachineTranslation;
         // A buyout licence has no managed quota. Managed routes are refused before any quota check
         // or network call.
@@ -1466,13 +1466,13 @@ internal sealed class AppRuntime : IDisposable
                 var proxyRequest = new ProxyTranslateRequest
                 {
                     ClientVersion = backend.ClientVersion,
-                    Type = effectiveProviderKind == TranslationProviderKind.OpenAi ? "ai" : "mt",
+                    Type = effectiveProviderKind == TranslationProviderKind.OpenAiCompatible ? "ai" : "mt",
                     Text = ocrResult.Text,
                     TargetLanguage = targetLanguage.Code,
                     Instructions = instructions,
                     Context = !isAi ? null
                         : _translationContext.GetForTargetLanguage(targetLanguage.Code)?
-                            .Take(6)
+                            .TakeLast(6)
                             .Select(item => new TranslationContextItem
                             {
                                 SourceText = item.SourceText,
@@ -1510,7 +1510,7 @@ internal sealed class AppRuntime : IDisposable
                 ocrResult.Text,
                 targetLanguage.Code,
                 instructions,
-                Context: translationProvider.Kind == TranslationProviderKind.OpenAi
+                context: translationProvider.Kind == TranslationProviderKind.OpenAiCompatible
                     ? _translationContext.GetForTargetLanguage(targetLanguage.Code)
                     : null);
             var translationClient = RequireTranslationClient(translationProvider.Kind);
@@ -1835,7 +1835,7 @@ internal sealed class AppRuntime : IDisposable
         var credentials = SafeReadTranslationCredentials();
         var route = TranslationRouteResolver.Resolve(providerKind, Settings, credentials);
         var effectiveProviderKind = route.ProviderKind;
-        var isAi = effectiveProviderKind == TranslationProviderKind.OpenAi;
+        var isAi = effectiveProviderKind == TranslationProviderKind.OpenAiCompatible;
         var translationType = isAi ? TranslationType.AiTranslation : TranslationType.MachineTranslation;
 
         if (IsBuyoutUser && route.UsesManagedProxy)
@@ -1862,11 +1862,11 @@ internal sealed class AppRuntime : IDisposable
                 var proxyRequest = new ProxyTranslateRequest
                 {
                     ClientVersion = bc.ClientVersion,
-                    Type = effectiveProviderKind == TranslationProviderKind.OpenAi ? "ai" : "mt",
+                    Type = effectiveProviderKind == TranslationProviderKind.OpenAiCompatible ? "ai" : "mt",
                     Text = text,
                     TargetLanguage = targetLanguage.Code,
                     Instructions = instructions,
-                    Context = isAi ? _translationContext.GetForTargetLanguage(targetLanguage.Code)?.Take(6).Select(i => new TranslationContextItem { SourceText = i.SourceText, TranslatedText = i.TranslatedText }).ToList() : null,
+                    Context = isAi ? _translationContext.GetForTargetLanguage(targetLanguage.Code)?.TakeLast(6).Select(i => new TranslationContextItem { SourceText = i.SourceText, TranslatedText = i.TranslatedText }).ToList() : null,
                     RequestId = Guid.NewGuid().ToString("N")
                 };
                 var proxyResp = await bc.TranslateAsync(proxyRequest, cancellationToken);
@@ -1884,7 +1884,7 @@ internal sealed class AppRuntime : IDisposable
                 text,
                 targetLanguage.Code,
                 instructions,
-                Context: translationProvider.Kind == TranslationProviderKind.OpenAi
+                context: translationProvider.Kind == TranslationProviderKind.OpenAiCompatible
                     ? _translationContext.GetForTargetLanguage(targetLanguage.Code)
                     : null);
             var translationClient = RequireTranslationClient(translationProvider.Kind);
@@ -1896,7 +1896,7 @@ internal sealed class AppRuntime : IDisposable
             cancellationToken.ThrowIfCancellationRequested();
             RecordTranslationUsage(translationType,
                 text.Length, translation.Length, translationProvider.Kind.ToString(), false);
-            if (translationProvider.Kind == TranslationProviderKind.OpenAi)
+            if (translationProvider.Kind == TranslationProviderKind.OpenAiCompatible)
                 _translationContext.Add(text, translation, targetLanguage.Code);
             return TextTranslationResult.Succeed(translation);
         }
@@ -2128,24 +2128,24 @@ internal sealed class AppRuntime : IDisposable
                 await _backendClient.RefreshBootstrapAsync(cancellationToken).ConfigureAwait(true);
                 var snapshot = _backendClient.Bootstrap;
                 if (snapshot is null)
-                    return new ConnectionTestResult(false, TranslationFailureKind.Connection, "无法连接后台服务器。");
+                    return new ConnectionTestResult(false, TranslationFailureKind.Network, "无法连接后台服务器。");
                 return snapshot.NiuTransProxyEnabled
-                    ? new ConnectionTestResult(true, Message: "官方小牛翻译可用（未填写本地凭据，将使用官方额度）")
+                    ? new ConnectionTestResult(true, Note: "官方小牛翻译可用（未填写本地凭据，将使用官方额度）")
                     : new ConnectionTestResult(false, null, "后台尚未配置小牛号池。");
             }
             catch (Exception exception) when (exception is BackendRequestException or HttpRequestException)
             {
-                return new ConnectionTestResult(false, TranslationFailureKind.Connection, "无法连接后台服务器。");
+                return new ConnectionTestResult(false, TranslationFailureKind.Network, "无法连接后台服务器。");
             }
         }
         // 未填写本地 API Key 且后台已开放 AI 代理时，直接提示可使用官方额度。
-        if (provider.Kind == TranslationProviderKind.OpenAi
+        if (provider.Kind == TranslationProviderKind.OpenAiCompatible
             && _backendClient?.Bootstrap?.AiProxyEnabled == true
             && string.IsNullOrWhiteSpace((provider as TranslationEndpoint)?.ApiKey))
         {
             return new ConnectionTestResult(
                 true,
-                Message: "官方 AI 翻译可用（未填写本地 API Key，将使用官方额度）");
+                Note: "官方 AI 翻译可用（未填写本地 API Key，将使用官方额度）");
         }
 
         var client = RequireTranslationClient(provider.Kind);
@@ -2307,7 +2307,7 @@ internal sealed class AppRuntime : IDisposable
 
             return exception.FailureKind switch
             {
-                TranslationFailureKind.Authentication => new TranslationErrorPresentation(
+                TranslationFailureKind.Unauthorized => new TranslationErrorPresentation(
                     "翻译凭据无效",
                     exception.Message,
                     CanRetry: false,
@@ -2322,7 +2322,7 @@ internal sealed class AppRuntime : IDisposable
                     "服务在 20 秒内没有返回结果，请重试或更换接口。",
                     CanRetry: true,
                     CanOpenSettings: true),
-                TranslationFailureKind.Connection => new TranslationErrorPresentation(
+                TranslationFailureKind.Network => new TranslationErrorPresentation(
                     "无法连接翻译服务",
                     "请检查网络和当前翻译服务配置。",
                     CanRetry: true,

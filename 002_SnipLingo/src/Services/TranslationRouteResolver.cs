@@ -16,16 +16,16 @@ internal static class TranslationRouteResolver
     internal static IReadOnlyList<TranslationProviderKind> AutoOrder { get; } =
     [
         TranslationProviderKind.OpenAiCompatible,
-        TranslationProviderKind.Tencent,
-        TranslationProviderKind.Microsoft,
-        TranslationProviderKind.Baidu,
+        TranslationProviderKind.TencentCloud,
+        TranslationProviderKind.MicrosoftTranslator,
+        TranslationProviderKind.BaiduGeneral,
         TranslationProviderKind.Aliyun,
-        TranslationProviderKind.Huawei,
+        TranslationProviderKind.HuaweiCloud,
         TranslationProviderKind.Volcengine,
         TranslationProviderKind.NiuTrans,
         TranslationProviderKind.Youdao,
         TranslationProviderKind.Iflytek,
-        TranslationProviderKind.Google,
+        TranslationProviderKind.GoogleCloud,
         TranslationProviderKind.Yandex
     ];
 
@@ -73,16 +73,16 @@ internal static class TranslationRouteResolver
         TranslationCredentials credentials) => provider switch
     {
         TranslationProviderKind.OpenAiCompatible => HasText(settings.BaseUrl) && HasText(settings.Model) && Core.Translation.EndpointValidator.TryValidate(settings.BaseUrl, out _, out _),
-        TranslationProviderKind.Tencent => HasText(credentials.TencentSecretId) && HasText(credentials.TencentSecretKey),
-        TranslationProviderKind.Microsoft => HasText(credentials.MicrosoftSubscriptionKey),
-        TranslationProviderKind.Baidu => HasText(credentials.BaiduAppId) && HasText(credentials.BaiduSecretKey),
+        TranslationProviderKind.TencentCloud => HasText(credentials.TencentSecretId) && HasText(credentials.TencentSecretKey),
+        TranslationProviderKind.MicrosoftTranslator => HasText(credentials.MicrosoftSubscriptionKey),
+        TranslationProviderKind.BaiduGeneral => HasText(credentials.BaiduAppId) && HasText(credentials.BaiduSecretKey),
         TranslationProviderKind.Aliyun => HasText(credentials.AliyunAccessKeyId) && HasText(credentials.AliyunAccessKeySecret),
-        TranslationProviderKind.Huawei => HasText(credentials.HuaweiAccessKey) && HasText(credentials.HuaweiSecretKey) && HasText(credentials.HuaweiProjectId),
+        TranslationProviderKind.HuaweiCloud => HasText(credentials.HuaweiAccessKey) && HasText(credentials.HuaweiSecretKey) && HasText(credentials.HuaweiProjectId),
         TranslationProviderKind.Volcengine => HasText(credentials.VolcengineAccessKeyId) && HasText(credentials.VolcengineSecretAccessKey),
         TranslationProviderKind.NiuTrans => HasText(credentials.NiuTransAppId) && HasText(credentials.NiuTransApiKey),
         TranslationProviderKind.Youdao => HasText(credentials.YoudaoAppKey) && HasText(credentials.YoudaoAppSecret),
         TranslationProviderKind.Iflytek => HasText(credentials.IflytekAppId) && HasText(credentials.IflytekApiKey) && HasText(credentials.IflytekApiSecret),
-        TranslationProviderKind.Google => HasText(credentials.GoogleApiKey),
+        TranslationProviderKind.GoogleCloud => HasText(credentials.GoogleApiKey),
         TranslationProviderKind.Yandex => HasText(credentials.YandexApiKey),
         _ => false
     };

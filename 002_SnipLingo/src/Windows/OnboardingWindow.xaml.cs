@@ -369,9 +369,9 @@ internal partial class OnboardingWindow : Window
 
     private bool TryValidateTranslationProvider(out string? errorMessage)
     {
-        // Offline also uses the Tencent boxes. Keys are optional but must be filled both or
+        // Auto also uses the Tencent boxes. Keys are optional but must be filled both or
         // neither, since leaving both empty means using the built-in quota.
-        if (SelectedTranslationProvider is TranslationProviderKind.Tencent or TranslationProviderKind.Offline)
+        if (SelectedTranslationProvider is TranslationProviderKind.TencentCloud or TranslationProviderKind.Auto)
         {
             var hasSecretId = !string.IsNullOrWhiteSpace(TencentSecretIdBox.Password);
             var hasSecretKey = !string.IsNullOrWhiteSpace(TencentSecretKeyBox.Password);
@@ -413,7 +413,7 @@ internal partial class OnboardingWindow : Window
             errorMessage = null;
             return true;
         }
-        if (SelectedTranslationProvider == TranslationProviderKind.Huawei)
+        if (SelectedTranslationProvider == TranslationProviderKind.HuaweiCloud)
         {
             if (string.IsNullOrWhiteSpace(HuaweiAccessKeyBox.Password) || string.IsNullOrWhiteSpace(HuaweiSecretKeyBox.Password) || string.IsNullOrWhiteSpace(HuaweiProjectIdBox.Password))
             {
@@ -463,7 +463,7 @@ internal partial class OnboardingWindow : Window
             errorMessage = null;
             return true;
         }
-        if (SelectedTranslationProvider == TranslationProviderKind.Google)
+        if (SelectedTranslationProvider == TranslationProviderKind.GoogleCloud)
         {
             if (string.IsNullOrWhiteSpace(GoogleApiKeyBox.Password))
             {
@@ -549,11 +549,11 @@ internal partial class OnboardingWindow : Window
     }
 
     /// <summary>
-    /// With nothing selected, the provider reads as Offline.
+    /// With nothing selected, the provider reads as Auto.
     /// </summary>
     private TranslationProviderKind SelectedTranslationProvider =>
         (TranslationProviderCombo.SelectedItem as TranslationProviderOption)?.Value
-        ?? TranslationProviderKind.Offline;
+        ?? TranslationProviderKind.Auto;
 
     private TargetLanguageOption SelectedTargetLanguage =>
         TargetLanguageModeCombo.SelectedItem as TargetLanguageOption
@@ -576,18 +576,18 @@ internal partial class OnboardingWindow : Window
         // their own panel.
         var activePanel = SelectedTranslationProvider switch
         {
-            TranslationProviderKind.Tencent => TencentCloudFields,
+            TranslationProviderKind.TencentCloud => TencentCloudFields,
             TranslationProviderKind.MicrosoftTranslator => MicrosoftTranslatorFields,
             TranslationProviderKind.BaiduGeneral => BaiduGeneralFields,
             TranslationProviderKind.Aliyun => AliyunFields,
-            TranslationProviderKind.Huawei => HuaweiFields,
+            TranslationProviderKind.HuaweiCloud => HuaweiFields,
             TranslationProviderKind.Volcengine => VolcengineFields,
             TranslationProviderKind.NiuTrans => NiuTransFields,
             TranslationProviderKind.Youdao => YoudaoFields,
             TranslationProviderKind.Iflytek => IflytekFields,
-            TranslationProviderKind.Google => GoogleFields,
+            TranslationProviderKind.GoogleCloud => GoogleFields,
             TranslationProviderKind.Yandex => YandexFields,
-            TranslationProviderKind.Offline => AutoInfoCard,
+            TranslationProviderKind.Auto => AutoInfoCard,
             _ => OpenAiFields
         };
         // Every field panel must be listed here, or a stale panel could stay visible after

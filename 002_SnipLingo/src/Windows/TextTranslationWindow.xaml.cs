@@ -29,7 +29,7 @@ internal partial class TextTranslationWindow : Window
         LanguageCombo.ItemsSource = LanguageCatalog.Complete;
         LanguageCombo.SelectedItem = defaultLang;
 
-        var isAi = runtime.Settings.TranslationProvider == TranslationProviderKind.Llm;
+        var isAi = runtime.Settings.TranslationProvider == TranslationProviderKind.OpenAiCompatible;
         MachineModeButton.IsChecked = !isAi;
         AiModeButton.IsChecked = isAi;
         SyncCapsuleThumb(isAi);
@@ -153,7 +153,7 @@ internal partial class TextTranslationWindow : Window
         // AI mode forces the Llm provider; machine mode falls back to the configured provider,
         // which may itself be Llm.
         var provider = AiModeButton.IsChecked == true
-            ? TranslationProviderKind.Llm
+            ? TranslationProviderKind.OpenAiCompatible
             : _runtime.Settings.TranslationProvider;
 
         _isTranslating = true;
@@ -169,7 +169,7 @@ internal partial class TextTranslationWindow : Window
         TranslateButton.Content = "取消";
         try
         {
-            var result = await _runtime.TranslateTextAsync(source, target, provider, token: _cts.Token);
+            var result = await _runtime.TranslateTextAsync(source, target, provider, null, _cts.Token);
             if (result.Success)
             {
                 ResultTextBox.Text = result.TranslatedText;
