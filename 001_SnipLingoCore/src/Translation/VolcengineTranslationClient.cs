@@ -274,9 +274,7 @@ public sealed class VolcengineTranslationClient : ITranslationClient
             }
             // Only the first translation is read because each request sends exactly one text in
             // TextList.
-            if (!root.TryGetProperty("Translation", out var translation) ||
-                translation.ValueKind != JsonValueKind.Object ||
-                !translation.TryGetProperty("TranslationList", out var translationList) ||
+            if (!root.TryGetProperty("TranslationList", out var translationList) ||
                 translationList.ValueKind != JsonValueKind.Array ||
                 translationList.GetArrayLength() == 0 ||
                 !translationList[0].TryGetProperty("Translation", out var textElement) ||

@@ -1,3 +1,4 @@
+using System.IO;
 using SnipLingo.Core.Text;
 using SnipLingo.Models;
 

@@ -5,9 +5,10 @@ internal sealed class OcrUnavailableException : Exception
 {
     /// <summary>
     /// Defaults to permanent, which makes FallbackOcrService stop trying the primary; pass false
-    /// for failures that may clear on retry.
+    /// for failures that may clear on retry. canInstall marks a failure the user can mend by
+    /// installing a Windows OCR language pack; nothing reads it yet.
     /// </summary>
-    public OcrUnavailableException(string message, bool isPermanent = true) : base(message)
+    public OcrUnavailableException(string message, bool isPermanent = true, bool canInstall = false) : base(message)
     {
         IsPermanent = isPermanent;
     }

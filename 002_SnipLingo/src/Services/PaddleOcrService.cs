@@ -418,7 +418,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         }
         catch (Exception error) when (error is not OperationCanceledException and not OutOfMemoryException)
         {
-            throw new OcrUnavailableException("PaddleOCR 本次识别失败，已尝试切换到 Windows OCR。", error, switchToFallback: false);
+            throw new OcrUnavailableException("PaddleOCR 本次识别失败，已尝试切换到 Windows OCR。", error, isPermanent: false);
         }
         // A retry happens only when a reduced bitmap was actually used. Without that, the second
         // pass would repeat identical work.
@@ -435,7 +435,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             }
             catch (Exception error) when (error is not OperationCanceledException and not OutOfMemoryException)
             {
-                throw new OcrUnavailableException("PaddleOCR full-resolution retry failed.", error, switchToFallback: false);
+                throw new OcrUnavailableException("PaddleOCR full-resolution retry failed.", error, isPermanent: false);
             }
         }
 
@@ -1104,7 +1104,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
                 Path.Combine(AppContext.BaseDirectory, "models", "v6", "ppocrv6_dict.txt"));
             if (!File.Exists(fallback.RecModelPath))
             {
-                throw new OcrUnavailableException("极速模式模型未就绪，且 Small 兜底模型缺失，请稍后重试。", switchToFallback: true);
+                throw new OcrUnavailableException("极速模式模型未就绪，且 Small 兜底模型缺失，请稍后重试。", isPermanent: true);
             }
             var smallEngine = new RapidOcr();
             try
@@ -1127,7 +1127,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             catch (Exception error) when (error is not OutOfMemoryException)
             {
                 smallEngine.Dispose();
-                throw new OcrUnavailableException("PaddleOCR 模型或本机 ONNX Runtime 无法初始化。", error, switchToFallback: true);
+                throw new OcrUnavailableException("PaddleOCR 模型或本机 ONNX Runtime 无法初始化。", error, isPermanent: true);
             }
         }
 
@@ -1138,7 +1138,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             .FirstOrDefault(path => !File.Exists(path));
         if (missingPath is not null)
         {
-            throw new OcrUnavailableException($"PaddleOCR 模型文件缺失：{Path.GetFileName(missingPath)}。", switchToFallback: true);
+            throw new OcrUnavailableException($"PaddleOCR 模型文件缺失：{Path.GetFileName(missingPath)}。", isPermanent: true);
         }
 
         var engine = new RapidOcr();
@@ -1171,7 +1171,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         catch (Exception error) when (error is not OutOfMemoryException)
         {
             engine.Dispose();
-            throw new OcrUnavailableException("PaddleOCR 模型或本机 ONNX Runtime 无法初始化。", error, switchToFallback: true);
+            throw new OcrUnavailableException("PaddleOCR 模型或本机 ONNX Runtime 无法初始化。", error, isPermanent: true);
         }
     }
 
@@ -2228,7 +2228,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         }
         catch (Exception error) when (error is not OcrUnavailableException)
         {
-            throw new OcrUnavailableException("PaddleOCR could not read the selected image.", error, switchToFallback: false);
+            throw new OcrUnavailableException("PaddleOCR could not read the selected image.", error, isPermanent: false);
         }
         finally
         {
@@ -2435,6 +2435,27 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         }
 
         return null;
+    }
+
+    /// <summary>
+    /// Ready script models to try on one block, in ScriptModelPriorityOrder. When the primary text
+    /// already holds characters of a script, only that script's models are tried; otherwise only a
+    /// suspicious block tries every ready one, and a trusted reading tries none.
+    /// </summary>
+    private static IReadOnlyList<string> GetCandidateScriptTags(string primaryText, bool isSuspicious, IReadOnlyList<string> readyTags)
+    {
+        var ready = ScriptModelPriorityOrder
+            .Where(languageTag => readyTags.Contains(languageTag, StringComparer.OrdinalIgnoreCase))
+            .ToList();
+        var matching = ready
+            .Where(languageTag => primaryText.Any(character => IsScriptCharacter(languageTag, character)))
+            .ToList();
+        if (matching.Count > 0)
+        {
+            return matching;
+        }
+
+        return isSuspicious ? ready : [];
     }
 
     /// <summary>

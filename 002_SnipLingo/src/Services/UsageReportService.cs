@@ -1,5 +1,6 @@
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Text.Json;
 using SnipLingo.Core.Backend;
 

@@ -237,7 +237,7 @@ internal sealed class WindowsOcrService : ILocalOcrService, IDisposable
         // The PNG bytes pass through an in-memory WinRT stream because the decoder needs a
         // random-access stream.
         using var stream = new InMemoryRandomAccessStream();
-        using (var writer = new Windows.Storage.Streams.DataWriter(stream))
+        using (var writer = new global::Windows.Storage.Streams.DataWriter(stream))
         {
             writer.WriteBytes(bytes);
             await writer.StoreAsync().AsTask(cancellationToken);
