@@ -103,7 +103,13 @@ internal sealed class SearchableComboBox : ComboBox
         Items.Filter = text.Length == 0
             ? null
             : item => DisplayText(item).Contains(text, StringComparison.CurrentCultureIgnoreCase);
-        IsDropDownOpen = true;
+        if (!IsDropDownOpen)
+        {
+            // Opening selects all of the text, which the next key would replace; keep the caret.
+            var caret = textBox.CaretIndex;
+            IsDropDownOpen = true;
+            textBox.Select(caret, 0);
+        }
     }
 
     private object? PickedItem() =>

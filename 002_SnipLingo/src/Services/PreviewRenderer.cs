@@ -32,8 +32,8 @@ internal static class PreviewRenderer
             TargetLanguageCode = "zh-CN",
             TargetLanguageName = "简体中文",
             TranslationProvider = previewKind.Contains("tencent", StringComparison.OrdinalIgnoreCase)
-                ? TranslationProviderKind.Tencent
-                : TranslationProviderKind.Google,
+                ? TranslationProviderKind.TencentCloud
+                : TranslationProviderKind.Auto,
             Theme = previewKind.Contains("dark", StringComparison.OrdinalIgnoreCase)
                 ? AppTheme.Dark
                 : AppTheme.Light
@@ -100,8 +100,8 @@ internal static class PreviewRenderer
                 settings.Theme,
                 true,
                 settings.TranslationProvider,
-                retranslateSupport: [TranslationProviderKind.Tencent, TranslationProviderKind.DeepL],
-                targetLanguageSupport: LanguageCatalog.Complete);
+                machineProviders: [TranslationProviderKind.TencentCloud, TranslationProviderKind.BaiduGeneral],
+                completionLanguages: LanguageCatalog.Complete);
             window.ShowSuccess(
                 new OcrTextResult(
                     "Translate any text on your screen without switching apps.",
@@ -109,8 +109,7 @@ internal static class PreviewRenderer
                     false,
                     ["en-US", "zh-Hans-CN"],
                     "Windows OCR"),
-                "无需切换应用，即可翻译屏幕上的任意文字。",
-                usedFallbackProvider: false);
+                "无需切换应用，即可翻译屏幕上的任意文字。");
             return window;
         }
 
