@@ -197,4 +197,18 @@ public sealed class OpenAiTranslationClientTests
         Assert.DoesNotContain("sk-test", error.Message);
         Assert.Equal(body.Contains("sk-test"), error.Message.Contains("<redacted>"));
     }
+
+    [Fact]
+    public async Task A_timed_out_request_reports_Timeout_in_both_paths()
+    {
+        var client = new OpenAiTranslationClient(new HttpClient(
+            new FakeHttpMessageHandler(_ => throw new TaskCanceledException("timed out"))));
+
+        var plain = await Assert.ThrowsAsync<TranslationException>(() => client.TranslateAsync(Endpoint, "Hello", "zh"));
+        var streaming = await Assert.ThrowsAsync<TranslationException>(
+            () => client.TranslateStreamingAsync(Endpoint, new TranslationRequest("Hello", "zh"), _ => { }));
+
+        Assert.Equal(TranslationFailureKind.Timeout, plain.FailureKind);
+        Assert.Equal(TranslationFailureKind.Timeout, streaming.FailureKind);
+    }
 }

@@ -155,7 +155,7 @@ public sealed class OpenAiTranslationClient(HttpClient httpClient) : ITranslatio
         catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
         {
             throw new TranslationException(
-                TranslationFailureKind.Network,
+                TranslationFailureKind.Timeout,
                 "翻译请求超时。",
                 innerException: exception);
         }
@@ -535,7 +535,7 @@ public sealed class OpenAiTranslationClient(HttpClient httpClient) : ITranslatio
         catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
         {
             throw new TranslationException(
-                TranslationFailureKind.Network,
+                TranslationFailureKind.Timeout,
                 "翻译请求超时。",
                 innerException: exception);
         }
