@@ -241,9 +241,7 @@ public sealed class EnglishSpellingCorrector
         valid.Sort((left, right) => right.Frequency.CompareTo(left.Frequency));
         var best = valid[0];
         var runnerUp = valid[1];
-        // Example: candidates with frequencies 5000 and 400 give no repair, since 5000 < 4000 * 10
-        // is false; 5000 and 400 would need the winner at 4000 or more... precisely, 5000 >= 4000
-        // fails only if below 4000, so 5000 and 400 repair, 5000 and 600 do not.
+        // Example: frequencies 5000 and 400 repair, since 5000 >= 400 * 10; 5000 and 600 do not.
         return best.Frequency >= runnerUp.Frequency * DominanceFactor ? best.Word : null;
     }
 

@@ -1402,6 +1402,8 @@ public partial class MainWindow : Window
         settings = new AppSettings
         {
             OnboardingCompleted = _loadedSettings.OnboardingCompleted,
+            BuyoutNoticeShown = _loadedSettings.BuyoutNoticeShown,
+            EnableEnglishSpellingCorrection = _loadedSettings.EnableEnglishSpellingCorrection,
             UseAutomaticTargetLanguage = target.Code is null,
             TargetLanguageCode = target.Code ?? saved.Code,
             TargetLanguageName = target.Code is null ? saved.Name : target.Name,

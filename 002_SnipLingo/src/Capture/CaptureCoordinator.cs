@@ -349,7 +349,7 @@ internal sealed class CaptureCoordinator
         var size = Math.Max(Math.Abs(width), Math.Abs(height));
         var xSign = width >= 0 ? 1 : -1;
         var ySign = height >= 0 ? 1 : -1;
-        return Rectangle.FromLTRB(start.X, start.Y, start.X + xSign * size, start.Y + ySign * size);
+        return CreateRectangle(start, new Point(start.X + xSign * size, start.Y + ySign * size));
     }
 
     private void CloseWindows()

@@ -2402,7 +2402,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
     }
 
     private static bool IsHanCharacter(char character) =>
-        character is >= '\u3400' and <= '鿿' or >= '豈' and <= '﫿';
+        character is >= '\u3400' and <= '鿿' or >= '\uF900' and <= '﫿';
 
     private static bool IsKanaCharacter(char character) => character is >= '\u3040' and <= 'ヿ';
 

@@ -8,7 +8,8 @@ namespace SnipLingo.Services;
 /// Polls the backend's licence state every two minutes and raises LicenseStateChanged when it
 /// differs from the last one seen. While the client is offline each poll first tries to
 /// reconnect; a poll that brings it back online raises the event too. Usage counts alone are no
-/// change.
+/// change. The event is raised on the context that called Start (the UI thread), as its
+/// subscribers read window state.
 /// </summary>
 internal sealed class StatusWatcher : IDisposable
 {
@@ -17,6 +18,7 @@ internal sealed class StatusWatcher : IDisposable
     private readonly BackendClient _backend;
     private readonly CancellationTokenSource _cancellation = new();
     private System.Threading.Timer? _timer;
+    private SynchronizationContext? _context;
     private BootstrapVersionResponse? _last;
     private int _polling;
     private volatile bool _disposed;
@@ -32,6 +34,7 @@ internal sealed class StatusWatcher : IDisposable
     public void Start()
     {
         if (_disposed || _timer is not null || !_backend.IsConfigured) return;
+        _context = SynchronizationContext.Current;
         _timer = new System.Threading.Timer(static state => _ = ((StatusWatcher)state!).PollAsync(), this,
             PollInterval, PollInterval);
     }
@@ -56,7 +59,9 @@ internal sealed class StatusWatcher : IDisposable
                 : previous with { MtUsed = state.MtUsed, AiUsed = state.AiUsed } != state;
             if (changed && !_disposed)
             {
-                LicenseStateChanged?.Invoke(this, new LicenseStateChangedEventArgs(state));
+                var args = new LicenseStateChangedEventArgs(state);
+                if (_context is null) LicenseStateChanged?.Invoke(this, args);
+                else _context.Post(_ => LicenseStateChanged?.Invoke(this, args), null);
             }
         }
         catch (Exception exception) when (exception is HttpRequestException or BackendRequestException

@@ -69,6 +69,7 @@ internal partial class TextTranslationWindow : Window
             RootScale.BeginAnimation(ScaleTransform.ScaleYProperty, scaleY);
         }
 
+        SyncCapsuleThumb(AiModeButton.IsChecked == true);
         SourceTextBox.Focus();
         SourceTextBox.CaretIndex = 0;
     }
@@ -100,7 +101,7 @@ internal partial class TextTranslationWindow : Window
     {
         if (CapsuleGrid is null || ThumbTranslate is null) return;
         // With no measured width the thumb stays at 0 even for AI; the constructor runs before
-        // layout.
+        // layout, so OnLoaded syncs it again.
         ThumbTranslate.X = CapsuleGrid.ActualWidth <= 0 ? 0
             : (isAi ? CapsuleGrid.ActualWidth / 2 : 0);
     }
