@@ -3,6 +3,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace SnipLingo.Licensing;
 
@@ -83,4 +84,38 @@ internal sealed class UsageTracker
         return Convert.ToHexString(HMACSHA256.HashData(
             Encoding.UTF8.GetBytes(_machineCode), Encoding.UTF8.GetBytes(payload)));
     }
+}
+
+/// <summary>
+/// Usage record as persisted; Month keys the per-month counters and Signature stays null unless a
+/// writer sets it.
+/// </summary>
+internal sealed record UsageData
+{
+    [JsonPropertyName("month")]
+    public required string Month { get; init; }
+
+    [JsonPropertyName("mtCharsUsed")]
+    public long MtCharsUsed { get; init; }
+
+    [JsonPropertyName("aiCharsUsed")]
+    public long AiCharsUsed { get; init; }
+
+    [JsonPropertyName("signature")]
+    public string? Signature { get; init; }
+}
+
+/// <summary>
+/// Per-key monthly character count; Month pairs the count with the month it belongs to.
+/// </summary>
+internal sealed record KeyUsageEntry
+{
+    [JsonPropertyName("keyId")]
+    public required string KeyId { get; init; }
+
+    [JsonPropertyName("monthlyChars")]
+    public long MonthlyChars { get; init; }
+
+    [JsonPropertyName("month")]
+    public required string Month { get; init; }
 }
