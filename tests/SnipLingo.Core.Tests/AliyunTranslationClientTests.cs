@@ -26,13 +26,13 @@ public sealed class AliyunTranslationClientTests
 
         var (request, body) = Assert.Single(handler.Requests);
         Assert.Equal(HttpMethod.Post, request.Method);
-        Assert.Equal("https://translate.aliyuncs.com/", request.RequestUri!.AbsoluteUri);
+        Assert.Equal("https://mt.cn-hangzhou.aliyuncs.com/", request.RequestUri!.AbsoluteUri);
         var form = HttpUtility.ParseQueryString(body);
         Assert.Equal("你好 世界", form["SourceText"]);
         Assert.Equal("en", form["TargetLanguage"]);
         Assert.Equal("auto", form["SourceLanguage"]);
         Assert.Equal("TranslateGeneral", form["Action"]);
-        Assert.Equal("2019-03-06", form["Version"]);
+        Assert.Equal("2018-10-12", form["Version"]);
         Assert.Equal("cn-shanghai", form["RegionId"]);
         Assert.Equal("LTAItest", form["AccessKeyId"]);
         Assert.Equal("2024-03-04T17:02:03Z", form["Timestamp"]);

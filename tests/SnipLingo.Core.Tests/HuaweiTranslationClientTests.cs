@@ -1,4 +1,6 @@
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using SnipLingo.Core.Translation;
 
@@ -24,20 +26,21 @@ public sealed class HuaweiTranslationClientTests
 
         var (request, body) = Assert.Single(handler.Requests);
         Assert.Equal(HttpMethod.Post, request.Method);
-        Assert.Equal("https://mt.cn-north-4.myhuaweicloud.com/v1/proj%2F1/machine-translation/text-translation",
+        Assert.Equal("https://nlp-ext.cn-north-4.myhuaweicloud.com/v1/proj%2F1/machine-translation/text-translation",
             request.RequestUri!.AbsoluteUri);
-        var date = Assert.Single(request.Headers.GetValues("X-Sdk-Date"));
-        Assert.Matches(
-            "^SDK-HMAC-SHA256 Access=hw-ak, SignedHeaders=content-type;host;x-sdk-date, Signature=[0-9a-f]{64}$",
-            Assert.Single(request.Headers.GetValues("Authorization")));
+        Assert.Equal("20240305T010203Z", Assert.Single(request.Headers.GetValues("X-Sdk-Date")));
         var json = JsonDocument.Parse(body).RootElement;
-        Assert.Equal(("你好", "auto", "en"), (json.GetProperty("text").GetString(), json.GetProperty("source").GetString(), json.GetProperty("target").GetString()));
+        Assert.Equal(("你好", "auto", "en"), (json.GetProperty("text").GetString(), json.GetProperty("from").GetString(), json.GetProperty("to").GetString()));
 
-        // The date is signed: a request one second later carries another signature.
-        await new HuaweiTranslationClient(new HttpClient(handler), new FixedClock(Now.AddSeconds(1))).TranslateAsync(Provider, "你好", "en");
-        var second = handler.Requests[1].Request;
-        Assert.NotEqual(date, second.Headers.GetValues("X-Sdk-Date").Single());
-        Assert.NotEqual(request.Headers.GetValues("Authorization").Single(), second.Headers.GetValues("Authorization").Single());
+        // The gateway signs the path with a trailing "/" and the same basic ISO 8601 date.
+        static string Sha(string value) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
+        var canonical = "POST\n/v1/proj%2F1/machine-translation/text-translation/\n\n" +
+            "content-type:application/json; charset=utf-8\nhost:nlp-ext.cn-north-4.myhuaweicloud.com\nx-sdk-date:20240305T010203Z\n\n" +
+            $"content-type;host;x-sdk-date\n{Sha(body)}";
+        var signature = Convert.ToHexStringLower(HMACSHA256.HashData(
+            Encoding.UTF8.GetBytes("hw-sk"), Encoding.UTF8.GetBytes($"SDK-HMAC-SHA256\n20240305T010203Z\n{Sha(canonical)}")));
+        Assert.Equal($"SDK-HMAC-SHA256 Access=hw-ak, SignedHeaders=content-type;host;x-sdk-date, Signature={signature}",
+            Assert.Single(request.Headers.GetValues("Authorization")));
     }
 
     [Fact]

@@ -20,9 +20,9 @@ public sealed class IflytekTranslationClientTests
     [Fact]
     public async Task Translate_posts_base64_text_with_digest_and_signature_and_reads_dst()
     {
-        var (client, handler) = Create("""{"code":0,"message":"success","data":{"result":{"from":"cn","to":"en","trans_result":{"dst":"Hello","src":"你好"}}}}""");
+        var (client, handler) = Create("""{"code":0,"message":"success","data":{"result":{"from":"cn","to":"en","trans_result":{"dst":"こんにちは","src":"你好"}}}}""");
 
-        Assert.Equal("Hello", await client.TranslateAsync(Provider, "你好", "English"));
+        Assert.Equal("こんにちは", await client.TranslateAsync(Provider, "你好", "Japanese"));
 
         var (request, body) = Assert.Single(handler.Requests);
         Assert.Equal(HttpMethod.Post, request.Method);
@@ -31,12 +31,15 @@ public sealed class IflytekTranslationClientTests
         Assert.Equal("itrans.xfyun.cn", request.Headers.Host);
         Assert.Equal("SHA-256=" + Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(body))),
             request.Headers.GetValues("Digest").Single());
-        Assert.Matches(
-            "^api_key=\"xf-key\", algorithm=\"hmac-sha256\", headers=\"host date request-line digest\", signature=\"[A-Za-z0-9+/]{43}=\"$",
+        // The signed lines end at the digest value, with no newline after it.
+        var signature = Convert.ToBase64String(HMACSHA256.HashData(Encoding.UTF8.GetBytes("xf-secret"), Encoding.UTF8.GetBytes(
+            "host: itrans.xfyun.cn\ndate: Tue, 05 Mar 2024 01:02:03 GMT\nPOST /v2/its HTTP/1.1\ndigest: " + request.Headers.GetValues("Digest").Single())));
+        Assert.Equal(
+            $"api_key=\"xf-key\", algorithm=\"hmac-sha256\", headers=\"host date request-line digest\", signature=\"{signature}\"",
             request.Headers.GetValues("Authorization").Single());
         var json = JsonDocument.Parse(body).RootElement;
         Assert.Equal("xf-app", json.GetProperty("common").GetProperty("app_id").GetString());
-        Assert.Equal("en", json.GetProperty("business").GetProperty("to").GetString());
+        Assert.Equal("ja", json.GetProperty("business").GetProperty("to").GetString());
         Assert.Equal("你好", Encoding.UTF8.GetString(Convert.FromBase64String(json.GetProperty("data").GetProperty("text").GetString()!)));
     }
 

@@ -20,19 +20,19 @@ public sealed class NiuTransTranslationClientTests
     [Fact]
     public async Task Translate_posts_a_signed_form_and_reads_tgtText()
     {
-        var (client, handler) = Create("""{"from":"zh","to":"jp","tgtText":"こんにちは"}""");
+        var (client, handler) = Create("""{"from":"zh","to":"ko","tgtText":"안녕하세요"}""");
 
-        Assert.Equal("こんにちは", await client.TranslateAsync(Provider, "你好", "ja"));
+        Assert.Equal("안녕하세요", await client.TranslateAsync(Provider, "你好", "Korean"));
 
         var (request, body) = Assert.Single(handler.Requests);
         Assert.Equal(HttpMethod.Post, request.Method);
         Assert.Equal("https://api.niutrans.com/v2/text/translate", request.RequestUri!.AbsoluteUri);
         var form = HttpUtility.ParseQueryString(body);
-        Assert.Equal(("auto", "jp", "你好", "niu-app"), (form["from"], form["to"], form["srcText"], form["appId"]));
+        Assert.Equal(("auto", "ko", "你好", "niu-app"), (form["from"], form["to"], form["srcText"], form["appId"]));
         Assert.Equal("1709600523456", form["timestamp"]);
         Assert.Null(form["apikey"]);
         var authStr = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(
-            "apikey=niu-key&appId=niu-app&from=auto&srcText=你好&timestamp=1709600523456&to=jp")));
+            "apikey=niu-key&appId=niu-app&from=auto&srcText=你好&timestamp=1709600523456&to=ko")));
         Assert.Equal(authStr, form["authStr"]);
     }
 

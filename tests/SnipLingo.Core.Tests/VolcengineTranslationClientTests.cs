@@ -26,7 +26,7 @@ public sealed class VolcengineTranslationClientTests
 
         var (request, body) = Assert.Single(handler.Requests);
         Assert.Equal(HttpMethod.Post, request.Method);
-        Assert.Equal("https://open.volcengineapi.com/?Action=TranslateText&Version=2021-08-01", request.RequestUri!.AbsoluteUri);
+        Assert.Equal("https://open.volcengineapi.com/?Action=TranslateText&Version=2020-06-01", request.RequestUri!.AbsoluteUri);
         var json = JsonDocument.Parse(body).RootElement;
         Assert.Equal("你好", json.GetProperty("TextList")[0].GetString());
         Assert.Equal("en", json.GetProperty("TargetLanguage").GetString());
@@ -37,7 +37,7 @@ public sealed class VolcengineTranslationClientTests
         var payloadHash = Sha(body);
         Assert.Equal(payloadHash, request.Headers.GetValues("X-Content-Sha256").Single());
         Assert.Equal("20240305T010203Z", request.Headers.GetValues("X-Date").Single());
-        var canonical = $"POST\n/\nAction=TranslateText&Version=2021-08-01\nhost:open.volcengineapi.com\nx-content-sha256:{payloadHash}\nx-date:20240305T010203Z\n\nhost;x-content-sha256;x-date\n{payloadHash}";
+        var canonical = $"POST\n/\nAction=TranslateText&Version=2020-06-01\nhost:open.volcengineapi.com\nx-content-sha256:{payloadHash}\nx-date:20240305T010203Z\n\nhost;x-content-sha256;x-date\n{payloadHash}";
         const string scope = "20240305/cn-north-1/translate/request";
         var key = Encoding.UTF8.GetBytes("volc-secret");
         foreach (var part in new[] { "20240305", "cn-north-1", "translate", "request" })

@@ -14,16 +14,16 @@ using System.Threading.Tasks;
 namespace SnipLingo.Core.Translation;
 
 /// <summary>
-/// Alibaba Cloud Machine Translation client using the General API 2019-03-06.
+/// Alibaba Cloud Machine Translation client using the General API 2018-10-12.
 /// </summary>
 public sealed class AliyunTranslationClient : ITranslationClient
 {
-    private static readonly Uri Endpoint = new("https://translate.aliyuncs.com/");
+    private static readonly Uri Endpoint = new("https://mt.cn-hangzhou.aliyuncs.com/");
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
     private const int MaxRequestCharacters = 2000;
     private const int MaxOutputCharacters = 40_000;
     private const string Action = "TranslateGeneral";
-    private const string ApiVersion = "2019-03-06";
+    private const string ApiVersion = "2018-10-12";
     private const string ServicePrefix = "阿里云";
     private readonly HttpClient _httpClient;
     private readonly TimeProvider _timeProvider;

@@ -192,18 +192,17 @@ public sealed class HuaweiTranslationClient : ITranslationClient
     {
         // The region was limited to ASCII letters, digits and '-' earlier, so it cannot add dots,
         // slashes or ports to this host name.
-        var host = $"mt.{region}.myhuaweicloud.com";
+        var host = $"nlp-ext.{region}.myhuaweicloud.com";
         // The project id is escaped because it becomes a path segment. The same escaped path is
-        // signed, so the signed path and the request URI match.
+        // signed (with the gateway's trailing "/"), so the signed path and the request URI match.
         var path = $"/v1/{Uri.EscapeDataString(projectId)}/machine-translation/text-translation";
         var uri = new Uri(string.Concat("https://", host, path));
 
-        // The time is formatted as an RFC 1123 GMT string with the invariant culture, so day and
-        // month names stay in English on any machine. An example is "Mon, 02 Jan 2006 15:04:05
-        // GMT".
+        // The gateway takes the UTC time in the basic ISO 8601 form, for example
+        // "20261213T101459Z", formatted with the invariant culture.
         var timestamp = _timeProvider.GetUtcNow()
             .ToUniversalTime()
-            .ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", System.Globalization.CultureInfo.InvariantCulture);
+            .ToString("yyyyMMdd'T'HHmmss'Z'", System.Globalization.CultureInfo.InvariantCulture);
         var contentType = new MediaTypeHeaderValue("application/json", "utf-8").ToString();
         var payload = JsonSerializer.SerializeToUtf8Bytes(new TextTranslationPayload(
             sourceText,
@@ -219,7 +218,8 @@ public sealed class HuaweiTranslationClient : ITranslationClient
         // The canonical request is method, path, an empty query string, the header block, the
         // signed header list, and the lowercase hex SHA-256 of the exact payload bytes sent.
         // Serializing the payload again would risk a body that no longer matches this hash.
-        var canonicalRequest = $"POST\n{path}\n\n{canonicalHeaders}\n{signedHeaders}\n" +
+        // The signed path ends with "/", as the gateway adds one when the path lacks it.
+        var canonicalRequest = $"POST\n{path}/\n\n{canonicalHeaders}\n{signedHeaders}\n" +
             ToLowerHex(SHA256.HashData(payload));
         // The string to sign uses the same timestamp that goes out in X-Sdk-Date. Taking the time
         // again here could yield a different second and break verification.
@@ -474,6 +474,6 @@ public sealed class HuaweiTranslationClient : ITranslationClient
 
     private sealed record TextTranslationPayload(
         [property: JsonPropertyName("text")] string Text,
-        [property: JsonPropertyName("source")] string Source,
-        [property: JsonPropertyName("target")] string Target);
+        [property: JsonPropertyName("from")] string Source,
+        [property: JsonPropertyName("to")] string Target);
 }

@@ -203,13 +203,13 @@ public sealed class IflytekTranslationClient : ITranslationClient
         // re-serialized or re-encoded after this point or the signature check fails.
         var digest = "SHA-256=" + Convert.ToBase64String(SHA256.HashData(bodyBytes));
         // Lines must appear in the same order as the "headers" list in the Authorization value
-        // (host, date, request-line, digest), each ending in a newline; the request line must
-        // match the endpoint path and method.
+        // (host, date, request-line, digest), joined by newlines with none after the digest; the
+        // request line must match the endpoint path and method.
         var signatureString =
             $"host: {host}\n" +
             $"date: {date}\n" +
             "POST /v2/its HTTP/1.1\n" +
-            $"digest: {digest}\n";
+            $"digest: {digest}";
         var signature = Convert.ToBase64String(HmacSha256(apiSecret, signatureString));
         var authorization =
             $"api_key=\"{apiKey}\", algorithm=\"hmac-sha256\", " +
@@ -339,8 +339,8 @@ public sealed class IflytekTranslationClient : ITranslationClient
             "zh" or "zh-cn" or "zh-hans" or "chinese" or "简体中文" => "cn",
             "zh-tw" or "zh-hant" or "繁体中文" or "traditional chinese" => "cht",
             "en" or "en-us" or "en-gb" or "english" => "en",
-            "ja" or "ja-jp" or "japanese" or "日本語" => "jp",
-            "ko" or "ko-kr" or "한국어" or "korean" => "kr",
+            "ja" or "ja-jp" or "japanese" or "日本語" => "ja",
+            "ko" or "ko-kr" or "한국어" or "korean" => "ko",
             "fr" or "fr-fr" or "français" or "french" => "fr",
             "de" or "de-de" or "deutsch" or "german" => "de",
             "es" or "es-es" or "spanish" or "español" => "es",

@@ -356,15 +356,15 @@ public sealed class NiuTransTranslationClient : ITranslationClient
         }
 
         string normalized = targetLanguage.Trim();
-        // Known aliases map to the service's own codes, such as "ja" to "jp", "ko" to "kr" and
-        // "zh-tw" to "cht". Anything else is passed through trimmed but with its original case.
+        // Known aliases map to the service's own codes, such as "ja-jp" to "ja" and "zh-tw" to
+        // "cht". Anything else is passed through trimmed but with its original case.
         return normalized.ToLowerInvariant() switch
         {
             "zh" or "zh-cn" or "zh-hans" or "chinese" or "简体中文" => "zh",
             "zh-tw" or "zh-hant" or "繁体中文" or "traditional chinese" => "cht",
             "en" or "en-us" or "en-gb" or "english" => "en",
-            "ja" or "ja-jp" or "japanese" or "日本語" => "jp",
-            "ko" or "ko-kr" or "korean" or "한국어" => "kr",
+            "ja" or "ja-jp" or "japanese" or "日本語" => "ja",
+            "ko" or "ko-kr" or "korean" or "한국어" => "ko",
             "fr" or "fr-fr" or "french" or "français" => "fr",
             "de" or "de-de" or "german" or "deutsch" => "de",
             "es" or "es-es" or "spanish" or "español" => "es",

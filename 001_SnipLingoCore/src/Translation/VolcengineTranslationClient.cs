@@ -16,7 +16,7 @@ public sealed class VolcengineTranslationClient : ITranslationClient
     private const int MaxResponseBytes = 1_048_576;
     private const string Service = "translate";
     private const string Action = "TranslateText";
-    private const string ApiVersion = "2021-08-01";
+    private const string ApiVersion = "2020-06-01";
     private const string ServicePrefix = "火山引擎";
     private const string Algorithm = "HMAC-SHA256";
     private static readonly Uri Endpoint = new("https://open.volcengineapi.com/");
