@@ -39,6 +39,7 @@ public sealed class IflytekTranslationClientTests
             request.Headers.GetValues("Authorization").Single());
         var json = JsonDocument.Parse(body).RootElement;
         Assert.Equal("xf-app", json.GetProperty("common").GetProperty("app_id").GetString());
+        Assert.Equal("auto", json.GetProperty("business").GetProperty("from").GetString());
         Assert.Equal("ja", json.GetProperty("business").GetProperty("to").GetString());
         Assert.Equal("你好", Encoding.UTF8.GetString(Convert.FromBase64String(json.GetProperty("data").GetProperty("text").GetString()!)));
     }

@@ -118,6 +118,7 @@ public sealed class OpenAiTranslationClientTests
     [InlineData(401, """{"error":{"message":"Incorrect API key provided: sk-test"}}""", TranslationFailureKind.Unauthorized)]
     [InlineData(429, """{"message":"rate limit for sk-test"}""", TranslationFailureKind.RateLimited)]
     [InlineData(500, "upstream crashed", TranslationFailureKind.BadResponse)]
+    [InlineData(401, """[{"error":"bad key"}]""", TranslationFailureKind.Unauthorized)]
     [InlineData(200, """{"error":"model not found for key sk-test"}""", TranslationFailureKind.BadResponse)]
     [InlineData(200, """{"choices":[]}""", TranslationFailureKind.BadResponse)]
     [InlineData(200, "{not json", TranslationFailureKind.BadResponse)]

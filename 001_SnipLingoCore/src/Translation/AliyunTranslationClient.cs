@@ -490,13 +490,13 @@ public sealed class AliyunTranslationClient : ITranslationClient
         if (code.Contains("InvalidAccessKey", StringComparison.OrdinalIgnoreCase) ||
             code.Contains("Forbidden", StringComparison.OrdinalIgnoreCase) ||
             code.Contains("SignatureDoesNotMatch", StringComparison.OrdinalIgnoreCase) ||
-            code.Contains("Auth", StringComparison.OrdinalIgnoreCase))
+            code.Contains("Auth", StringComparison.OrdinalIgnoreCase) ||
+            code.Contains("NoPermission", StringComparison.OrdinalIgnoreCase))
         {
             return TranslationFailureKind.Unauthorized;
         }
         if (code.Contains("Throttling", StringComparison.OrdinalIgnoreCase) ||
-            code.Contains("LimitExceeded", StringComparison.OrdinalIgnoreCase) ||
-            code.Contains("NoPermission", StringComparison.OrdinalIgnoreCase))
+            code.Contains("LimitExceeded", StringComparison.OrdinalIgnoreCase))
         {
             return TranslationFailureKind.RateLimited;
         }

@@ -195,7 +195,8 @@ public sealed class IflytekTranslationClient : ITranslationClient
             .ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", CultureInfo.InvariantCulture);
         var payload = new ItransPayload(
             new ItransCommon(appId),
-            new ItransBusiness("cn", targetLanguage),
+            // Source "auto" leaves language detection to the service.
+            new ItransBusiness("auto", targetLanguage),
             new ItransData(Convert.ToBase64String(Encoding.UTF8.GetBytes(sourceText))));
 
         var bodyBytes = JsonSerializer.SerializeToUtf8Bytes(payload);

@@ -556,6 +556,10 @@ public sealed class OpenAiTranslationClient(HttpClient httpClient) : ITranslatio
     private static bool TryReadTranslatedText(JsonElement root, out string translatedText)
     {
         translatedText = string.Empty;
+        if (root.ValueKind != JsonValueKind.Object)
+        {
+            return false;
+        }
 
         // Response shapes are tried in order: a top-level output_text, then
         // choices[0].message.content, then choices[0].text. The first with non-blank text wins.
@@ -729,6 +733,10 @@ public sealed class OpenAiTranslationClient(HttpClient httpClient) : ITranslatio
     private static bool TryReadErrorDetail(JsonElement root, out string? detail)
     {
         detail = null;
+        if (root.ValueKind != JsonValueKind.Object)
+        {
+            return false;
+        }
 
         if (root.TryGetProperty("error", out var error))
         {
