@@ -28,6 +28,8 @@ public partial class MainWindow : Window
     private AppSettings _loadedSettings;
     private bool _isInitializing = true;
     private int _saveSuccessVersion;
+    private object? _saveButtonContent;
+    private Brush? _saveButtonBackground;
     private bool _settingsDirty;
     private int _previousNavigationIndex = -1;
     private FrameworkElement? _validationTargetControl;
@@ -817,9 +819,9 @@ public partial class MainWindow : Window
             // Ctrl+S 保存
             if (eventArgs.Key == Key.S && Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
             {
-                // Ctrl+S does nothing when there are no changes, but the key is still marked
-                // handled.
-                if (_settingsDirty)
+                // Ctrl+S does nothing when there are no changes or a save is still running (its
+                // button is disabled then), but the key is still marked handled.
+                if (_settingsDirty && SaveButton.IsEnabled)
                     SaveButton_Click(SaveButton, new RoutedEventArgs());
                 eventArgs.Handled = true;
                 return;
@@ -873,6 +875,10 @@ public partial class MainWindow : Window
         while (element is not null)
         {
             if (element is ComboBox comboBox && comboBox.IsDropDownOpen)
+                return true;
+            // The popup's visual tree ends at its own root, but the parts of the combo box's
+            // template inside it name the combo box as their templated parent.
+            if (element is FrameworkElement { TemplatedParent: ComboBox { IsDropDownOpen: true } })
                 return true;
             element = VisualTreeHelper.GetParent(element);
         }
@@ -990,11 +996,12 @@ public partial class MainWindow : Window
         }
 
         // Each save success bumps the version. A delayed restore from an earlier save sees a newer
-        // version and leaves the button alone, so two quick saves cannot restore the "saved" look
-        // as the original content.
+        // version and leaves the button alone; only the latest save restores it.
         var version = ++_saveSuccessVersion;
-        var originalContent = SaveButton.Content;
-        var originalBackground = SaveButton.Background;
+        // Taken once, before the first success look replaces them, so a save during an earlier
+        // success look does not take that look as the original.
+        var originalContent = _saveButtonContent ??= SaveButton.Content;
+        var originalBackground = _saveButtonBackground ??= SaveButton.Background;
 
         SaveButton.Content = "✓ 已保存";
         // The brush is cloned because a brush taken from resources may be frozen or shared. A
@@ -1005,10 +1012,11 @@ public partial class MainWindow : Window
         PlaySaveButtonPop();
 
         await Task.Delay(1200);
-        // Skipped when the window was hidden during the delay.
-        if (version != _saveSuccessVersion || !IsVisible) return;
+        if (version != _saveSuccessVersion) return;
         SaveButton.Content = originalContent;
-        AnimateSaveButtonRestore(originalBackground);
+        // A window hidden during the delay gets its background back at once, with no fade.
+        if (IsVisible) AnimateSaveButtonRestore(originalBackground);
+        else SaveButton.Background = originalBackground;
     }
 
     private void PlaySaveButtonPop()

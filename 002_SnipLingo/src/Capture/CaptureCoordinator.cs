@@ -111,6 +111,15 @@ internal sealed class CaptureCoordinator
                 var imageCompletedTask = await Task.WhenAny(imageTask, completion.Task, Task.Delay(DisplayPreparationTimeout)).ConfigureAwait(true);
                 if (!ReferenceEquals(imageCompletedTask, imageTask))
                 {
+                    // The image task may still read the snapshot, so an untransferred snapshot is
+                    // disposed when that task ends instead of in the finally block.
+                    if (!_snapshotTransferred)
+                    {
+                        var lateSnapshot = snapshot;
+                        snapshot = null;
+                        _ = imageTask.ContinueWith(_ => lateSnapshot.Dispose(), TaskScheduler.Default);
+                    }
+
                     if (!imageTask.IsCompleted && !cancellationToken.IsCancellationRequested && !completion.Task.IsCompleted)
                     {
                         Cancel();

@@ -417,10 +417,11 @@ internal sealed class AppRuntime : IDisposable
     {
         try
         {
-            await Task.Delay(IdleOcrWarmUpDelay, cancellationToken).ConfigureAwait(false);
+            // Continues on the UI thread, where captures also touch the idle countdown.
+            await Task.Delay(IdleOcrWarmUpDelay, cancellationToken).ConfigureAwait(true);
             cancellationToken.ThrowIfCancellationRequested();
             BeginOcrWarmUp();
-            if (_ocrWarmUpTask is not null) await _ocrWarmUpTask.ConfigureAwait(false);
+            if (_ocrWarmUpTask is not null) await _ocrWarmUpTask.ConfigureAwait(true);
             // Measure idle time from when warm-up has actually finished, not from startup.
             BeginIdleReleaseCountdown();
         }

@@ -1073,9 +1073,9 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             var tinyModelSet = CreateTinyModelSet();
             if (tinyModelSet is not null)
             {
+                var tinyEngine = new RapidOcr();
                 try
                 {
-                    var tinyEngine = new RapidOcr();
                     using (var sessionOptions = CreateSessionOptions())
                     {
                         tinyEngine.InitModels(tinyModelSet, sessionOptions);
@@ -1090,6 +1090,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
                 }
                 catch (Exception error) when (error is not OutOfMemoryException)
                 {
+                    tinyEngine.Dispose();
                 }
             }
             else

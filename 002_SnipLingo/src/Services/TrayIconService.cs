@@ -119,7 +119,8 @@ internal sealed class TrayIconService : IDisposable
             });
             using var attrs = new System.Drawing.Imaging.ImageAttributes();
             attrs.SetColorMatrix(greyscale);
-            graphics.DrawImage(_icon.ToBitmap(), new Rectangle(0, 0, paused.Width, paused.Height),
+            using var source = _icon.ToBitmap();
+            graphics.DrawImage(source, new Rectangle(0, 0, paused.Width, paused.Height),
                 0, 0, _icon.Width, _icon.Height, GraphicsUnit.Pixel, attrs);
         }
 

@@ -235,7 +235,9 @@ internal sealed class UsageReportService : IDisposable
         _retryTimer.Dispose();
         // The lock is taken so the final write does not interleave with a concurrent Report.
         lock (_lock) PersistOutboxLocked();
-        _flushGate.Dispose();
+        // A flush still sending holds the gate and releases it when it ends, so the gate is
+        // disposed only when it is free.
+        if (_flushGate.Wait(0)) _flushGate.Dispose();
     }
 
     private enum ReportSendResult { Sent, Dropped, Retry }

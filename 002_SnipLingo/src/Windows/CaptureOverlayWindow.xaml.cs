@@ -224,14 +224,15 @@ internal partial class CaptureOverlayWindow : Window
 
     /// <summary>
     /// async void fire-and-forget; after 900 ms the default hint comes back only if the overlay is
-    /// still shown.
+    /// still shown and no new drag has replaced the message.
     /// </summary>
     public async void ShowTooSmall()
     {
-        HintText.Text = "选区太小，请重新拖拽";
+        const string tooSmall = "选区太小，请重新拖拽";
+        HintText.Text = tooSmall;
         FadeHintBadge();
         await Task.Delay(900);
-        if (IsVisible)
+        if (IsVisible && HintText.Text == tooSmall)
         {
             HintText.Text = "拖拽框选 · Shift 正方形 · Esc 或右键取消";
             FadeHintBadge();

@@ -43,12 +43,12 @@ internal partial class OnboardingWindow : Window
         _hotkeyKey = settings.HotkeyKey;
         // Order matters. At this point no provider is selected yet, so the list is built for
         // Offline. Setting the provider a few lines below raises SelectionChanged, which rebuilds
-        // the list for the real provider and keeps the language chosen here by its code.
+        // the list for the real provider; the saved language is chosen from that list.
         RebuildTargetLanguageOptions();
-        SelectSavedTargetLanguage(settings);
         TranslationProviderCombo.ItemsSource = TranslationProviderOption.All;
         // First() throws if the saved provider is not in DropdownOrder.
         TranslationProviderCombo.SelectedItem = TranslationProviderOption.All.First(option => option.Value == settings.TranslationProvider);
+        SelectSavedTargetLanguage(settings);
         BaseUrlTextBox.Text = settings.BaseUrl;
         ModelTextBox.Text = settings.Model;
         ApiKeyBox.Password = credentials.OpenAiApiKey;

@@ -79,13 +79,14 @@ internal partial class TextTranslationWindow : Window
         var isAi = sender == AiModeButton;
         if (isAi)
         {
-            // A click on the already-checked button unchecks it; only the transition to checked
-            // moves the thumb and clears the other button.
+            // A click on the already-checked button unchecks it, so it is checked again; only the
+            // transition to checked moves the thumb and clears the other button.
             if (AiModeButton.IsChecked == true)
             {
                 MachineModeButton.IsChecked = false;
                 AnimateCapsuleThumb(isAi: true);
             }
+            else AiModeButton.IsChecked = true;
         }
         else
         {
@@ -94,6 +95,7 @@ internal partial class TextTranslationWindow : Window
                 AiModeButton.IsChecked = false;
                 AnimateCapsuleThumb(isAi: false);
             }
+            else MachineModeButton.IsChecked = true;
         }
     }
 
@@ -151,11 +153,13 @@ internal partial class TextTranslationWindow : Window
             return;
         }
 
-        // AI mode forces the Llm provider; machine mode falls back to the configured provider,
-        // which may itself be Llm.
+        // AI mode forces the Llm provider; machine mode uses the configured provider, or NiuTrans
+        // when that is the Llm one.
         var provider = AiModeButton.IsChecked == true
             ? TranslationProviderKind.OpenAiCompatible
-            : _runtime.Settings.TranslationProvider;
+            : _runtime.Settings.TranslationProvider == TranslationProviderKind.OpenAiCompatible
+                ? TranslationProviderKind.NiuTrans
+                : _runtime.Settings.TranslationProvider;
 
         _isTranslating = true;
         // A fresh source per run, so a token cancelled by an earlier run does not cancel this one;
