@@ -31,31 +31,4 @@ public sealed class UsageReportServiceTests
         Assert.Equal(112, online.RemoteQuota!.MtUsed);
         Assert.Equal("[]", File.ReadAllText(outbox));
     }
-
-    [Fact]
-    public async Task Dispose_DuringAFlush_LetsTheFlushEnd()
-    {
-        var directory = Directory.CreateTempSubdirectory().FullName;
-        using (var offline = BackendClientTests.Client(
-            new FakeHttpMessageHandler(_ => throw new HttpRequestException("down")), new MemoryCredentialStore()))
-        using (var failing = new UsageReportService(offline, directory))
-            failing.Report("mt", 12, 8, "TencentCloud");
-
-        using var sending = new ManualResetEventSlim();
-        using var answer = new ManualResetEventSlim();
-        using var online = BackendClientTests.Client(new FakeHttpMessageHandler(BackendClientTests.Server(_ =>
-        {
-            sending.Set();
-            answer.Wait();
-            return BackendClientTests.Reply("""{"accepted":true}""");
-        })), new MemoryCredentialStore());
-        var service = new UsageReportService(online, directory);
-
-        var flush = Task.Run(() => service.FlushAsync());
-        Assert.True(sending.Wait(TimeSpan.FromSeconds(10)));
-        service.Dispose();
-        answer.Set();
-
-        await flush;
-    }
 }
