@@ -22,14 +22,14 @@ public sealed class AppSettings
     public bool UseAutomaticTargetLanguage { get; set; } = true;
     public bool StartWithWindows { get; set; }
     public TranslationProviderKind TranslationProvider { get; set; } = TranslationProviderKind.Auto;
-    public string BaseUrl { get; set; } = "";
-    public string Model { get; set; } = "";
+    public string BaseUrl { get; set; } = DefaultBaseUrl;
+    public string Model { get; set; } = DefaultModel;
     public string MicrosoftRegion { get; set; } = string.Empty;
     public HotkeyModifiers HotkeyModifiers { get; set; } = HotkeyModifiers.Alt | HotkeyModifiers.Control;
-    public string HotkeyKey { get; set; } = "T";
+    public string HotkeyKey { get; set; } = DefaultHotkeyKey;
     public bool EnableOpenSettingsHotkey { get; set; } = true;
     public HotkeyModifiers OpenSettingsHotkeyModifiers { get; set; } = HotkeyModifiers.Alt | HotkeyModifiers.Control;
-    public string OpenSettingsHotkeyKey { get; set; } = "S";
+    public string OpenSettingsHotkeyKey { get; set; } = DefaultOpenSettingsHotkeyKey;
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public AppTheme Theme { get; set; }
     public bool MinimizeToTray { get; set; } = true;
