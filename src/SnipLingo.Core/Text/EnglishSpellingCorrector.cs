@@ -188,7 +188,7 @@ public sealed class EnglishSpellingCorrector
                 // A token already repaired by an earlier idiom is never reassigned, so overlapping
                 // idioms cannot fight over it.
                 if (mismatches.Count >= MaxIdiomMismatches || fixes[index + offset] is not null ||
-                    !IsOneEditApart(tokens[index + offset].Lower, idiom[offset]))
+                    !IsNearMatch(tokens[index + offset].Lower, idiom[offset]))
                 {
                     canBeFuzzy = false;
                     break;
@@ -225,7 +225,7 @@ public sealed class EnglishSpellingCorrector
     {
         // Known words, very short or long tokens and vowel-less tokens such as acronyms are never
         // changed.
-        if (token.Length is < 3 or > 15 || !ContainsVowel(token) || ContainsWord(token)) return null;
+        if (token.Length is < 3 or > 15 || !ContainsVowel(token) || IsKnownWord(token)) return null;
 
         var valid = new List<(string Word, long Frequency)>();
         foreach (var variant in GenerateEditDistanceOneVariants(token))
@@ -269,9 +269,6 @@ public sealed class EnglishSpellingCorrector
         return -1;
     }
 
-    private bool ContainsWord(string word) =>
-        !string.IsNullOrWhiteSpace(word) && FindWordIndex(word.ToLowerInvariant()) >= 0;
-
     private readonly struct WordToken(string text, int start, int length)
     {
         public string Text { get; } = text;
@@ -298,11 +295,10 @@ public sealed class EnglishSpellingCorrector
         return [.. tokens];
     }
 
-    private static bool IsOneEditApart(string left, string right)
+    private static bool IsNearMatch(string left, string right)
     {
-        // Despite the name, equal-length words may differ by up to MaxIdiomEditDistance but must
-        // share the first letter; lengths differing by one allow distance 2 only with a shared run
-        // of 3 letters.
+        // Equal-length words may differ by up to MaxIdiomEditDistance but must share the first
+        // letter; lengths differing by one allow distance 2 only with a shared run of 3 letters.
         if (Math.Abs(left.Length - right.Length) > 1) return false;
         if (left.Length == right.Length)
         {

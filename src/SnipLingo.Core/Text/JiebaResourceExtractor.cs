@@ -11,7 +11,7 @@ public static class JiebaResourceExtractor
     // resource file names) changes, so existing caches are refreshed instead
     // of silently reusing stale copies.
     private const string ResourceVersionMarker = "jieba-1.0.6-dict-only";
-    private const string EmbeddedResourceName = "dict.txt";
+    private const string DictionaryFileName = "dict.txt";
 
     public static void EnsureResourcesExtracted(string resourcesDirectory)
     {
@@ -22,12 +22,12 @@ public static class JiebaResourceExtractor
             && File.ReadAllText(markerFile).Trim() == ResourceVersionMarker)
             return;
 
-        var resourceName = $"JiebaNet.Segmenter.Resources.{EmbeddedResourceName}";
+        var resourceName = $"JiebaNet.Segmenter.Resources.{DictionaryFileName}";
         using var stream = typeof(JiebaResourceExtractor).Assembly.GetManifestResourceStream(resourceName)
-                           ?? throw new InvalidOperationException($"jieba 内嵌资源缺失: {EmbeddedResourceName}");
+                           ?? throw new InvalidOperationException($"jieba 内嵌资源缺失: {DictionaryFileName}");
         // The marker is written last, so a failed copy leaves no marker and the next call extracts
         // again. The directory must already exist.
-        using var file = File.Create(Path.Combine(resourcesDirectory, EmbeddedResourceName));
+        using var file = File.Create(Path.Combine(resourcesDirectory, DictionaryFileName));
         stream.CopyTo(file);
         File.WriteAllText(markerFile, ResourceVersionMarker);
     }
