@@ -232,15 +232,10 @@ public sealed class AliyunTranslationClient : ITranslationClient
         var canonicalQuery = BuildCanonicalQuery(parameters);
         var signature = CreateSignature(accessKeySecret, canonicalQuery);
         parameters["Signature"] = signature;
-        // The body is a copy made after signing, so it holds every signed parameter plus
-        // Signature.
-        var body = new Dictionary<string, string>(
-            parameters,
-            StringComparer.Ordinal);
 
         using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint)
         {
-            Content = new FormUrlEncodedContent(body)
+            Content = new FormUrlEncodedContent(parameters)
         };
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         TranslationHttp.SetUserAgent(request);
@@ -252,11 +247,9 @@ public sealed class AliyunTranslationClient : ITranslationClient
             HttpCompletionOption.ResponseHeadersRead,
             cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
-        // 1024 * 1024 = 1,048,576 bytes per chunk response.
-        const int maxResponseBytes = 1024 * 1024;
         var responseBytes = await TranslationHttp.ReadContentBytesAsync(
             response.Content,
-            maxResponseBytes,
+            TranslationHttp.MaxResponseBytes,
             ServicePrefix,
             cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();

@@ -171,40 +171,34 @@ public sealed class GoogleCloudTranslationClient : ITranslationClient
         string targetLanguage,
         CancellationToken cancellationToken)
     {
-        // URL 构建
         var uriBuilder = new UriBuilder(Endpoint)
         {
             Query = $"key={Uri.EscapeDataString(apiKey)}",
         };
-        
-        // 序列化 body 
+
         var serializedBody = JsonSerializer.SerializeToUtf8Bytes(
             new TranslateRequestPayload(
                 [sourceText],
                 targetLanguage,
                 "text"));
-        
-        // HTTP 请求创建
+
         using var request = new HttpRequestMessage(HttpMethod.Post, uriBuilder.Uri)
         {
             Content = new ByteArrayContent(serializedBody),
         };
 
-        // Header 设置
         request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         TranslationHttp.SetUserAgent(request);
-        
-        // HTTP 请求并且获得响应
+
         using var response = await _httpClient
             .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken)
             .ConfigureAwait(false);
 
-        // 读取 body
         cancellationToken.ThrowIfCancellationRequested();
         // Headers are read first, so the body is pulled here under a 1 MiB cap; this read happens
         // before the status check so error bodies can be parsed too.
-        var responseBytes = await TranslationHttp.ReadContentBytesAsync(response.Content, 1048576, "谷歌", cancellationToken)
+        var responseBytes = await TranslationHttp.ReadContentBytesAsync(response.Content, TranslationHttp.MaxResponseBytes, "谷歌", cancellationToken)
             .ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
 
@@ -224,7 +218,6 @@ public sealed class GoogleCloudTranslationClient : ITranslationClient
         {
             using var document = JsonDocument.Parse(responseBytes);
 
-            // 检查结构是否正确
             var root = document.RootElement;
             // Only the first element of translations is used, matching the single string sent in
             // q.

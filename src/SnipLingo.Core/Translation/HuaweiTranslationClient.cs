@@ -250,7 +250,7 @@ public sealed class HuaweiTranslationClient : ITranslationClient
         // The response body is read with a cap of 1 MiB, 1024 * 1024 bytes.
         var responseBytes = await TranslationHttp.ReadContentBytesAsync(
             response.Content,
-            1024 * 1024,
+            TranslationHttp.MaxResponseBytes,
             ServicePrefix,
             cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
@@ -417,7 +417,6 @@ public sealed class HuaweiTranslationClient : ITranslationClient
             _ => "华为云翻译返回错误"
         };
         var detail = string.IsNullOrWhiteSpace(safeMessage) ? string.Empty : $" {safeMessage}";
-        // TrimEnd drops the trailing space when there is no detail text.
         return new TranslationException(failureKind, $"{prefix} ({safeCode})。{detail}".TrimEnd(), statusCode);
     }
 

@@ -235,9 +235,9 @@ public sealed class IflytekTranslationClient : ITranslationClient
             HttpCompletionOption.ResponseHeadersRead,
             cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
-        var content = await TranslationHttp.ReadContentBytesAsync(
+        var responseBytes = await TranslationHttp.ReadContentBytesAsync(
             response.Content,
-            1_048_576,
+            TranslationHttp.MaxResponseBytes,
             ServicePrefix,
             cancellationToken).ConfigureAwait(false);
         cancellationToken.ThrowIfCancellationRequested();
@@ -251,7 +251,7 @@ public sealed class IflytekTranslationClient : ITranslationClient
 
         try
         {
-            using var document = JsonDocument.Parse(content);
+            using var document = JsonDocument.Parse(responseBytes);
             var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object)
             {
@@ -361,8 +361,8 @@ public sealed class IflytekTranslationClient : ITranslationClient
         // A recognized service code decides the failure kind; only when the code is blank does the
         // HTTP status decide it.
         var kind = MapProviderError(code) ?? TranslationHttp.MapStatusCode(statusCode);
-        var providerCode = TranslationHttp.Redact(code, appId, apiKey, apiSecret) ?? "UnknownError";
-        var providerMessage = TranslationHttp.Redact(message, appId, apiKey, apiSecret);
+        var safeCode = TranslationHttp.Redact(code, appId, apiKey, apiSecret) ?? "UnknownError";
+        var safeMessage = TranslationHttp.Redact(message, appId, apiKey, apiSecret);
         var subject = kind switch
         {
             TranslationFailureKind.Unauthorized => "讯飞翻译鉴权失败",
@@ -370,10 +370,9 @@ public sealed class IflytekTranslationClient : ITranslationClient
             TranslationFailureKind.Timeout => "讯飞翻译请求超时",
             _ => "讯飞翻译返回错误"
         };
-        var detail = string.IsNullOrWhiteSpace(providerMessage) ? string.Empty : " " + providerMessage;
-        // TrimEnd drops the trailing space-free suffix when no message is given, e.g. "讯飞翻译鉴权失败
-        // (10101)。".
-        return new TranslationException(kind, $"{subject} ({providerCode})。{detail}".TrimEnd(), statusCode);
+        var detail = string.IsNullOrWhiteSpace(safeMessage) ? string.Empty : " " + safeMessage;
+        // With no message this gives, for example, "讯飞翻译鉴权失败 (10101)。".
+        return new TranslationException(kind, $"{subject} ({safeCode})。{detail}".TrimEnd(), statusCode);
     }
 
     /// <summary>

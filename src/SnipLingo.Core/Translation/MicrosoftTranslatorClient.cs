@@ -42,7 +42,7 @@ public sealed class MicrosoftTranslatorClient : ITranslationClient {
         ArgumentNullException.ThrowIfNull(request);
         var subscriptionKey = ValidateCredential(provider.SubscriptionKey, nameof(provider.SubscriptionKey));
         var region = ValidateRegion(provider.Region);
-        return SendAsync(subscriptionKey, region, request, cancellationToken);
+        return TranslateCoreAsync(subscriptionKey, region, request, cancellationToken);
     }
 
     public Task<string> TranslateAsync(
@@ -67,13 +67,13 @@ public sealed class MicrosoftTranslatorClient : ITranslationClient {
         }
     }
 
-    private async Task<string> SendAsync(
+    private async Task<string> TranslateCoreAsync(
         string subscriptionKey,
         string? region,
         TranslationRequest request,
         CancellationToken cancellationToken) {
         var targetLanguage = MapTargetLanguage(request.TargetLanguage);
-        var endpoint = new UriBuilder(Endpoint) {
+        var requestUri = new UriBuilder(Endpoint) {
             Query = "api-version=3.0&to=" + Uri.EscapeDataString(targetLanguage)
         }.Uri;
         // The service expects a JSON array of objects with a Text property; only the text goes in
@@ -85,7 +85,7 @@ public sealed class MicrosoftTranslatorClient : ITranslationClient {
         using var timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeoutSource.CancelAfter(RequestTimeout);
         try {
-            using var httpRequest = new HttpRequestMessage(HttpMethod.Post, endpoint) {
+            using var httpRequest = new HttpRequestMessage(HttpMethod.Post, requestUri) {
                 Content = new ByteArrayContent(body)
             };
             httpRequest.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json") { CharSet = "utf-8" };
@@ -105,7 +105,7 @@ public sealed class MicrosoftTranslatorClient : ITranslationClient {
             timeoutSource.Token.ThrowIfCancellationRequested();
             var responseBytes = await TranslationHttp.ReadContentBytesAsync(
                 response.Content,
-                1_048_576,
+                TranslationHttp.MaxResponseBytes,
                 "微软",
                 timeoutSource.Token).ConfigureAwait(false);
             timeoutSource.Token.ThrowIfCancellationRequested();
@@ -130,11 +130,11 @@ public sealed class MicrosoftTranslatorClient : ITranslationClient {
                 if (!firstItem.TryGetProperty("translations", out var translations)
                     || translations.ValueKind != JsonValueKind.Array
                     || translations.GetArrayLength() == 0
-                    || !translations[0].TryGetProperty("text", out var translatedText)
-                    || translatedText.ValueKind != JsonValueKind.String) {
+                    || !translations[0].TryGetProperty("text", out var textElement)
+                    || textElement.ValueKind != JsonValueKind.String) {
                     throw TranslationHttp.InvalidResponse("微软", response.StatusCode);
                 }
-                var output = translatedText.GetString() ?? string.Empty;
+                var output = textElement.GetString() ?? string.Empty;
                 // A blank translation is treated as an invalid response rather than returned as a
                 // successful empty result.
                 if (string.IsNullOrWhiteSpace(output)) {

@@ -162,12 +162,12 @@ public sealed class NiuTransTranslationClient : ITranslationClient
         }
         catch (HttpRequestException exception)
         {
-            string? innerMessage = exception.InnerException?.Message ?? exception.Message;
+            string? detail = exception.InnerException?.Message ?? exception.Message;
             throw new TranslationException(
                 TranslationFailureKind.Network,
-                string.IsNullOrWhiteSpace(innerMessage)
+                string.IsNullOrWhiteSpace(detail)
                     ? "无法连接小牛翻译服务。"
-                    : "无法连接小牛翻译服务。 " + innerMessage,
+                    : "无法连接小牛翻译服务。 " + detail,
                 exception.StatusCode,
                 exception);
         }
@@ -252,7 +252,7 @@ public sealed class NiuTransTranslationClient : ITranslationClient
 
             // A service error is reported as one even with HTTP 200, and it takes priority over
             // any tgtText that is present.
-            if (TryReadError(root, out string? code, out string? message))
+            if (TryReadProviderError(root, out string? code, out string? message))
             {
                 // CreateProviderException receives the API key so it can redact it from the
                 // service's code and message before they reach the user.
@@ -288,7 +288,7 @@ public sealed class NiuTransTranslationClient : ITranslationClient
     /// if it is empty. An error counts as present only when a non-blank code exists, so a message
     /// without a code is not an error.
     /// </summary>
-    private static bool TryReadError(JsonElement root, out string? code, out string? message)
+    private static bool TryReadProviderError(JsonElement root, out string? code, out string? message)
     {
         code = null;
         message = null;
@@ -392,8 +392,7 @@ public sealed class NiuTransTranslationClient : ITranslationClient
             _ => "小牛翻译返回错误"
         };
         string detail = string.IsNullOrWhiteSpace(safeMessage) ? string.Empty : " " + safeMessage;
-        // TrimEnd drops the trailing space-free gap when there is no detail. For example, this
-        // gives "小牛翻译鉴权失败 (20001)。".
+        // With no detail this gives, for example, "小牛翻译鉴权失败 (20001)。".
         return new TranslationException(kind, $"{label} ({safeCode})。{detail}".TrimEnd(), statusCode);
     }
 

@@ -14,7 +14,7 @@ public sealed class TencentCloudTranslationClient : ITranslationClient
 {
     private const int MaxRequestCharacters = 5_500;
     private const int MaxOutputCharacters = 40_000;
-    private const int ResponseLimitBytes = 1_048_576;
+    private const int MaxResponseBytes = 1_048_576;
     private const string Algorithm = "TC3-HMAC-SHA256";
     private const string Service = "tmt";
     private const string Action = "TextTranslate";
@@ -22,7 +22,7 @@ public sealed class TencentCloudTranslationClient : ITranslationClient
     private const string EndpointHost = "tmt.tencentcloudapi.com";
     private const string ContentType = "application/json; charset=utf-8";
     private const string SignedHeaders = "content-type;host";
-    private static readonly Uri Endpoint = new("https://tmt.tencentcloudapi.com/");
+    private static readonly Uri Endpoint = new("https://" + EndpointHost + "/");
     private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(20);
 
     private readonly HttpClient _httpClient;
@@ -267,7 +267,7 @@ public sealed class TencentCloudTranslationClient : ITranslationClient
         cancellationToken.ThrowIfCancellationRequested();
         var responseBytes = await TranslationHttp.ReadContentBytesAsync(
                 response.Content,
-                ResponseLimitBytes,
+                MaxResponseBytes,
                 "腾讯云",
                 cancellationToken)
             .ConfigureAwait(false);
@@ -334,9 +334,9 @@ public sealed class TencentCloudTranslationClient : ITranslationClient
     {
         // One reading of the clock feeds both the signature and the X-TC-Timestamp header, so the
         // two always agree.
-        var timestampOffset = _timeProvider.GetUtcNow().ToUniversalTime();
-        var timestamp = timestampOffset.ToUnixTimeSeconds();
-        var authorization = CreateAuthorization(payloadBytes, secretId, secretKey, timestampOffset, timestamp);
+        var now = _timeProvider.GetUtcNow().ToUniversalTime();
+        var timestamp = now.ToUnixTimeSeconds();
+        var authorization = CreateAuthorization(payloadBytes, secretId, secretKey, now, timestamp);
         var request = new HttpRequestMessage(HttpMethod.Post, Endpoint)
         {
             Content = new ByteArrayContent(payloadBytes),
@@ -369,8 +369,7 @@ public sealed class TencentCloudTranslationClient : ITranslationClient
         // a request signed just after midnight UTC carries the new day.
         var date = now.UtcDateTime.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         var credentialScope = date + "/" + Service + "/tc3_request";
-        // Held as a literal, so it has to change together with ContentType and EndpointHost.
-        const string canonicalHeaders = "content-type:application/json; charset=utf-8\nhost:tmt.tencentcloudapi.com\n";
+        const string canonicalHeaders = "content-type:" + ContentType + "\nhost:" + EndpointHost + "\n";
         var hashedPayload = Sha256Hex(payloadBytes);
         // The canonical request is method, path "/", an empty query line, the headers, a blank
         // separator, the signed header list and the payload hash; the headers signed here must
@@ -383,28 +382,28 @@ public sealed class TencentCloudTranslationClient : ITranslationClient
 
         // Each derived key depends on the secret key, so all of them are wiped in finally even
         // when hashing throws.
+        byte[]? tc3Key = null;
         byte[]? secretDate = null;
         byte[]? secretService = null;
         byte[]? secretSigning = null;
-        byte[]? signature = null;
         try
         {
             // Key derivation chain: "TC3"+key, then date, service and "tc3_request" in that exact
             // order; reordering yields a different signing key.
-            secretDate = Encoding.UTF8.GetBytes("TC3" + secretKey);
-            secretService = HmacSha256(secretDate, date);
-            secretSigning = HmacSha256(secretService, Service);
-            signature = HmacSha256(secretSigning, "tc3_request");
-            var signatureHex = ToLowerHex(HmacSha256(signature, stringToSign));
+            tc3Key = Encoding.UTF8.GetBytes("TC3" + secretKey);
+            secretDate = HmacSha256(tc3Key, date);
+            secretService = HmacSha256(secretDate, Service);
+            secretSigning = HmacSha256(secretService, "tc3_request");
+            var signatureHex = ToLowerHex(HmacSha256(secretSigning, stringToSign));
             return $"{Algorithm} Credential={secretId}/{credentialScope}, "
                 + $"SignedHeaders={SignedHeaders}, Signature={signatureHex}";
         }
         finally
         {
+            Zero(tc3Key);
             Zero(secretDate);
             Zero(secretService);
             Zero(secretSigning);
-            Zero(signature);
         }
     }
 
@@ -538,8 +537,7 @@ public sealed class TencentCloudTranslationClient : ITranslationClient
             _ => "腾讯云翻译返回错误",
         };
         var details = string.IsNullOrWhiteSpace(safeMessage) ? string.Empty : " " + safeMessage;
-        // TrimEnd drops the trailing space-free tail when no details exist, e.g. "腾讯云翻译鉴权失败
-        // (AuthFailure)。".
+        // With no details this gives, for example, "腾讯云翻译鉴权失败 (AuthFailure)。".
         return new TranslationException(failureKind, $"{prefix} ({safeCode})。{details}".TrimEnd(), statusCode);
     }
 

@@ -124,7 +124,7 @@ public sealed class VolcengineTranslationClient : ITranslationClient
                     continue;
                 }
 
-                var chunk = await SendChunkAsync(
+                var translatedChunk = await SendChunkAsync(
                         accessKeyId,
                         secretAccessKey,
                         region,
@@ -136,14 +136,14 @@ public sealed class VolcengineTranslationClient : ITranslationClient
                 // The cap is checked before appending, so the result never exceeds 40,000
                 // characters. If the first chunk pushes past the cap, the whole translation fails
                 // rather than returning a truncated result.
-                if (translated.Length + chunk.Length > MaxOutputCharacters)
+                if (translated.Length + translatedChunk.Length > MaxOutputCharacters)
                 {
                     throw new TranslationException(
                         TranslationFailureKind.BadResponse,
                         $"译文超过 {MaxOutputCharacters:N0} 个字符，已停止显示。");
                 }
 
-                translated.Append(chunk);
+                translated.Append(translatedChunk);
             }
 
             return translated.ToString();
@@ -321,8 +321,7 @@ public sealed class VolcengineTranslationClient : ITranslationClient
             regionKey = HmacSha256(dateKey, region);
             serviceKey = HmacSha256(regionKey, Service);
             signingKey = HmacSha256(serviceKey, "request");
-            var signature = HmacSha256(signingKey, stringToSign);
-            return ToLowerHex(signature);
+            return ToLowerHex(HmacSha256(signingKey, stringToSign));
         }
         finally
         {

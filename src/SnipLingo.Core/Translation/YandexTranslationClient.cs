@@ -250,16 +250,16 @@ public sealed class YandexTranslationClient : ITranslationClient
             if (!root.TryGetProperty("translations", out var translations)
                 || translations.ValueKind != JsonValueKind.Array
                 || translations.GetArrayLength() == 0
-                || !translations[0].TryGetProperty("text", out var text)
-                || text.ValueKind != JsonValueKind.String)
+                || !translations[0].TryGetProperty("text", out var textElement)
+                || textElement.ValueKind != JsonValueKind.String)
             {
                 throw TranslationHttp.InvalidResponse("Yandex", response.StatusCode);
             }
 
-            var raw = text.GetString() ?? string.Empty;
+            var translated = textElement.GetString() ?? string.Empty;
             // An empty or whitespace translation is reported as a failure and not returned as a
             // blank result.
-            if (string.IsNullOrWhiteSpace(raw))
+            if (string.IsNullOrWhiteSpace(translated))
             {
                 throw new TranslationException(
                     TranslationFailureKind.BadResponse,
@@ -267,7 +267,7 @@ public sealed class YandexTranslationClient : ITranslationClient
                     response.StatusCode);
             }
 
-            return raw;
+            return translated;
         }
         catch (JsonException exception)
         {
