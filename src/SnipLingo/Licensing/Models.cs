@@ -65,3 +65,22 @@ internal sealed record TrialData
     [JsonPropertyName("aiCharsUsed")]
     public long AiCharsUsed { get; init; }
 }
+
+/// <summary>
+/// Licence standing; Trial and Active differ from Expired.
+/// </summary>
+internal enum LicenseStatus
+{
+    Trial,
+    Active,
+    Expired,
+}
+
+/// <summary>
+/// Kind of translation requested: machine or AI.
+/// </summary>
+internal enum TranslationType
+{
+    MachineTranslation,
+    AiTranslation,
+}

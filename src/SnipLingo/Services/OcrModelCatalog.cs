@@ -98,12 +98,12 @@ internal static class OcrModelCatalog
                 "PP-OCRv6_rec_medium.onnx",
                 76_629_984,
                 "eef444829dbbe18d7fea59a3f6eb75647518d2b3a9568d27c92e42940204894b",
-                ["https://www.modelscope.cn/models/RapidAI/RapidOCR/resolve/v3.9.2/onnx/PP-OCRv6/rec/PP-OCRv6_rec_medium.onnx"]),
+                [$"{ModelScopeBase}/onnx/PP-OCRv6/rec/PP-OCRv6_rec_medium.onnx"]),
             new OcrModelFile(
                 "ppocrv6_dict.txt",
                 74_947,
                 "b5f2bfe2bdd9448429e3e82b51c789775d9b42f2403d082b00662eb77e401c5d",
-                ["https://www.modelscope.cn/models/RapidAI/RapidOCR/resolve/v3.9.2/paddle/PP-OCRv6/rec/PP-OCRv6_rec_medium/ppocrv6_dict.txt"])
+                [$"{ModelScopeBase}/paddle/PP-OCRv6/rec/PP-OCRv6_rec_medium/ppocrv6_dict.txt"])
         ]);
 
     internal static OcrLanguageModelDefinition Tiny { get; } = new(
@@ -115,17 +115,17 @@ internal static class OcrModelCatalog
                 "PP-OCRv6_rec_tiny.onnx",
                 4_489_813,
                 "e16e242de5937ad92609223f19bc2aff3727ee40b095f996907c24749bad251b",
-                ["https://www.modelscope.cn/models/RapidAI/RapidOCR/resolve/v3.9.2/onnx/PP-OCRv6/rec/PP-OCRv6_rec_tiny.onnx"]),
+                [$"{ModelScopeBase}/onnx/PP-OCRv6/rec/PP-OCRv6_rec_tiny.onnx"]),
             new OcrModelFile(
                 "ppocrv6_tiny_dict.txt",
                 27_156,
                 "c5cbe34ef40c29c4df07ed012bf96569cb69a2d2a01a07027e9f13cb832bd9cd",
-                ["https://www.modelscope.cn/models/RapidAI/RapidOCR/resolve/v3.9.2/paddle/PP-OCRv6/rec/PP-OCRv6_rec_tiny/ppocrv6_tiny_dict.txt"]),
+                [$"{ModelScopeBase}/paddle/PP-OCRv6/rec/PP-OCRv6_rec_tiny/ppocrv6_tiny_dict.txt"]),
             new OcrModelFile(
                 "PP-OCRv6_det_tiny.onnx",
                 1_829_618,
                 "f42c0fbd294d95eac1a550e131b277dac97462c8025fa4b6c3cec1b7894bd3d5",
-                ["https://www.modelscope.cn/models/RapidAI/RapidOCR/resolve/v3.9.2/onnx/PP-OCRv6/det/PP-OCRv6_det_tiny.onnx"])
+                [$"{ModelScopeBase}/onnx/PP-OCRv6/det/PP-OCRv6_det_tiny.onnx"])
         ]);
 
     internal static OcrLanguageModelDefinition Latin { get; } = CreateScriptModel(
