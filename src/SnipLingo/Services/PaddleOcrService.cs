@@ -138,12 +138,12 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         var tags = new List<string>(CoreLanguageTags);
         if (IsKoreanModelAvailable())
         {
-            tags.Add("ko");
+            tags.Add(OcrModelCatalog.KoreanLanguageTag);
         }
 
         foreach (var definition in OcrModelCatalog.DownloadableModels)
         {
-            if (definition.LanguageTag is "ko" or "enhanced")
+            if (definition.LanguageTag is OcrModelCatalog.KoreanLanguageTag or OcrModelCatalog.EnhancedLanguageTag)
             {
                 continue;
             }
@@ -163,7 +163,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         var statuses = _downloader.GetStatuses().ToList();
         if (HasLegacyKoreanModelFiles())
         {
-            var koreanIndex = statuses.FindIndex(status => status.LanguageTag.Equals("ko", StringComparison.OrdinalIgnoreCase));
+            var koreanIndex = statuses.FindIndex(status => status.LanguageTag.Equals(OcrModelCatalog.KoreanLanguageTag, StringComparison.OrdinalIgnoreCase));
             if (koreanIndex >= 0)
             {
                 statuses[koreanIndex] = OcrModelCatalog.CreateKoreanStatus(OcrLanguageModelState.Ready, 1, null);
@@ -554,8 +554,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             canvas.Clear(SKColors.White);
             canvas.DrawBitmap(
                 source,
-                new SKRect(0, 0, width, height),
-                (SKPaint?)null);
+                new SKRect(0, 0, width, height));
             return reduced;
         }
         catch
@@ -603,7 +602,6 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
         var koreanRecognizer = !TurboModeEnabled && primaryResult.TextBlocks.Any(ShouldRouteToKoreanRecognizer) ? GetOrCreateKoreanRecognizer() : null;
         IReadOnlyList<string> readyScriptTags = TurboModeEnabled ? [] : GetReadyScriptLanguageTags();
-        var orderedTexts = new List<string>(primaryResult.TextBlocks.Length);
         var resultBoxes = new List<(float Top, float Bottom, float Left, string Text, IReadOnlyList<float>? CharScores)>();
         var allScores = new List<float>();
         var usesKorean = false;
@@ -623,12 +621,9 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             }
             else
             {
-                var minX = block.BoxPoints.Min(point => point.X);
-                var minY = block.BoxPoints.Min(point => point.Y);
-                var maxY = block.BoxPoints.Max(point => point.Y);
-                top = minY;
-                left = minX;
-                bottom = maxY;
+                top = block.BoxPoints.Min(point => point.Y);
+                left = block.BoxPoints.Min(point => point.X);
+                bottom = block.BoxPoints.Max(point => point.Y);
             }
 
             if (koreanRecognizer is not null && ShouldRouteToKoreanRecognizer(block))
@@ -645,10 +640,9 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
                 if (result is not null && ShouldUseKoreanLine(primaryText, block.CharScores, result))
                 {
-                    orderedTexts.Add(result.Text);
                     // The scores keep one entry per character so that merged character scores stay
                     // aligned with the text.
-                    resultBoxes.Add((top, bottom, left, result.Text, (IReadOnlyList<float>)result.Scores));
+                    resultBoxes.Add((top, bottom, left, result.Text, result.Scores));
                     AddScores(allScores, result.Scores);
                     usesKorean = true;
                     continue;
@@ -658,8 +652,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             var scriptLineResult = TryRecognizeBlockWithScriptModels(source, block, primaryText, readyScriptTags);
             if (scriptLineResult is not null)
             {
-                orderedTexts.Add(scriptLineResult.Text);
-                resultBoxes.Add((top, bottom, left, scriptLineResult.Text, (IReadOnlyList<float>)scriptLineResult.Scores));
+                resultBoxes.Add((top, bottom, left, scriptLineResult.Text, scriptLineResult.Scores));
                 AddScores(allScores, scriptLineResult.Scores);
                 usedScriptLanguageTag = scriptLineResult.LanguageTag;
             }
@@ -688,8 +681,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
                         if (enhanced is not null && ShouldUseEnhancedLine(primaryText, block.CharScores, enhanced))
                         {
                             EnhancedAdoptionCount++;
-                            orderedTexts.Add(enhanced.Text);
-                            resultBoxes.Add((top, bottom, left, enhanced.Text, (IReadOnlyList<float>)enhanced.Scores));
+                            resultBoxes.Add((top, bottom, left, enhanced.Text, enhanced.Scores));
                             AddScores(allScores, enhanced.Scores);
                             usesEnhanced = true;
                             continue;
@@ -701,7 +693,6 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
                             $"enhanced={FormatScore(AverageScores(enhanced?.Scores))} adopted=False");
                     }
                 }
-                orderedTexts.Add(primaryText);
                 resultBoxes.Add((top, bottom, left, primaryText, block.CharScores));
                 AddScores(allScores, block.CharScores);
             }
@@ -720,9 +711,9 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
                 {
                     // The two readings are compared only by how many characters of the script each
                     // contains. The full pass wins ties for neither side.
-                    var ourScript = fullPass.Text.Count(c => IsScriptCharacter(fullPassTag, c));
-                    var theirScript = combinedText.Count(c => IsScriptCharacter(fullPassTag, c));
-                    if (ourScript > theirScript)
+                    var fullPassScriptCount = fullPass.Text.Count(c => IsScriptCharacter(fullPassTag, c));
+                    var combinedScriptCount = combinedText.Count(c => IsScriptCharacter(fullPassTag, c));
+                    if (fullPassScriptCount > combinedScriptCount)
                     {
                         return fullPass;
                     }
@@ -852,7 +843,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         var top = line.Min(block => block.BoxPoints!.Min(point => point.Y));
         var right = line.Max(block => block.BoxPoints!.Max(point => point.X));
         var bottom = line.Max(block => block.BoxPoints!.Max(point => point.Y));
-        return new SKRectI((int)Math.Floor((double)left), (int)Math.Floor((double)top), (int)Math.Ceiling((double)right), (int)Math.Ceiling((double)bottom));
+        return new SKRectI(left, top, right, bottom);
     }
 
     private static SKBitmap? CreateRawCrop(SKBitmap source, SKRectI rect)
@@ -993,17 +984,17 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
     /// When scores are missing or shorter than the text, each character gets a neutral 1. A partial
     /// list would shift every score after it.
     /// </summary>
-    private static void AppendAlignedScores(List<float> charScores, string text, IReadOnlyList<float>? source)
+    private static void AppendAlignedScores(List<float> scores, string text, IReadOnlyList<float>? source)
     {
         if (source is null || source.Count < text.Length)
         {
-            charScores.AddRange(Enumerable.Repeat(1f, text.Length));
+            scores.AddRange(Enumerable.Repeat(1f, text.Length));
             return;
         }
 
         for (var index = 0; index < text.Length; index++)
         {
-            charScores.Add(source[index]);
+            scores.Add(source[index]);
         }
     }
 
@@ -1018,7 +1009,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
     private IReadOnlyList<string> GetReadyScriptLanguageTags()
     {
         return OcrModelCatalog.DownloadableModels
-            .Where(definition => definition.LanguageTag is not "ko" and not "enhanced" && !IsOcrModelDisabled(definition.LanguageTag) && _downloader.IsLanguageModelReady(definition.LanguageTag))
+            .Where(definition => definition.LanguageTag is not OcrModelCatalog.KoreanLanguageTag and not OcrModelCatalog.EnhancedLanguageTag && !IsOcrModelDisabled(definition.LanguageTag) && _downloader.IsLanguageModelReady(definition.LanguageTag))
             .Select(definition => definition.LanguageTag)
             .ToList();
     }
@@ -1096,7 +1087,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             else
             {
                 // Turbo tiny missing — queue background download
-                _downloader.EnsureInBackground("tiny");
+                _downloader.EnsureInBackground(OcrModelCatalog.TinyLanguageTag);
             }
 
             // Fallback: Small det/rec so it works immediately
@@ -1153,9 +1144,9 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             EngineName = usesMedium ? MediumEngineName : SmallEngineName;
 
             // Kick off background download for Medium if not yet available
-            if (!usesMedium && !IsOcrModelDisabled("enhanced"))
+            if (!usesMedium && !IsOcrModelDisabled(OcrModelCatalog.EnhancedLanguageTag))
             {
-                _downloader.EnsureInBackground("enhanced");
+                _downloader.EnsureInBackground(OcrModelCatalog.EnhancedLanguageTag);
             }
 
             return engine;
@@ -1178,13 +1169,13 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
     private RapidOcrModelSet? CreateTinyModelSet()
     {
-        if (!_downloader.IsLanguageModelReady("tiny"))
+        if (!_downloader.IsLanguageModelReady(OcrModelCatalog.TinyLanguageTag))
         {
             return null;
         }
 
         var definition = OcrModelCatalog.Tiny;
-        var directory = _downloader.GetLanguageModelDirectory("tiny");
+        var directory = _downloader.GetLanguageModelDirectory(OcrModelCatalog.TinyLanguageTag);
         var detPath = Path.Combine(directory, definition.DetectorFileName);
         var recPath = Path.Combine(directory, definition.RecognizerFileName);
         var keysPath = Path.Combine(directory, definition.DictionaryFileName);
@@ -1204,12 +1195,12 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
     private string? GetMediumRecognizerPath()
     {
-        if (IsOcrModelDisabled("enhanced") || !_downloader.IsLanguageModelReady("enhanced"))
+        if (IsOcrModelDisabled(OcrModelCatalog.EnhancedLanguageTag) || !_downloader.IsLanguageModelReady(OcrModelCatalog.EnhancedLanguageTag))
         {
             return null;
         }
 
-        var path = Path.Combine(_downloader.GetLanguageModelDirectory("enhanced"), "PP-OCRv6_rec_medium.onnx");
+        var path = Path.Combine(_downloader.GetLanguageModelDirectory(OcrModelCatalog.EnhancedLanguageTag), "PP-OCRv6_rec_medium.onnx");
         return File.Exists(path) ? path : null;
     }
 
@@ -1217,19 +1208,19 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
     {
         if (TurboModeEnabled)
         {
-            _downloader.EnsureInBackground("tiny");
+            _downloader.EnsureInBackground(OcrModelCatalog.TinyLanguageTag);
             return;
         }
 
-        if (!IsOcrModelDisabled("enhanced"))
+        if (!IsOcrModelDisabled(OcrModelCatalog.EnhancedLanguageTag))
         {
-            _downloader.EnsureInBackground("enhanced");
+            _downloader.EnsureInBackground(OcrModelCatalog.EnhancedLanguageTag);
         }
     }
 
     private TextRecognizer? GetOrCreateKoreanRecognizer()
     {
-        if (IsOcrModelDisabled("ko"))
+        if (IsOcrModelDisabled(OcrModelCatalog.KoreanLanguageTag))
         {
             return null;
         }
@@ -1240,14 +1231,14 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         }
 
         // The downloaded Korean model is preferred, with the bundled v5 files as fallback.
-        var directory = _downloader.IsLanguageModelReady("ko")
-            ? _downloader.GetLanguageModelDirectory("ko")
+        var directory = _downloader.IsLanguageModelReady(OcrModelCatalog.KoreanLanguageTag)
+            ? _downloader.GetLanguageModelDirectory(OcrModelCatalog.KoreanLanguageTag)
             : Path.Combine(AppContext.BaseDirectory, "models", "v5");
         var modelPath = Path.Combine(directory, "korean_PP-OCRv5_rec_mobile.onnx");
         var keysPath = Path.Combine(directory, "ppocrv5_korean_dict.txt");
         if (!File.Exists(modelPath) || !File.Exists(keysPath))
         {
-            _downloader.EnsureInBackground("ko");
+            _downloader.EnsureInBackground(OcrModelCatalog.KoreanLanguageTag);
             return null;
         }
         var recognizer = new TextRecognizer();
@@ -1267,7 +1258,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
     private TextRecognizer? GetOrCreateEnhancedRecognizer()
     {
-        if (IsOcrModelDisabled("enhanced"))
+        if (IsOcrModelDisabled(OcrModelCatalog.EnhancedLanguageTag))
         {
             return null;
         }
@@ -1286,13 +1277,13 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
         // This is reached when the engine is Small, or when reflection failed. A dedicated Medium
         // recognizer is then loaded only if its download is ready.
-        if (!_downloader.IsLanguageModelReady("enhanced"))
+        if (!_downloader.IsLanguageModelReady(OcrModelCatalog.EnhancedLanguageTag))
         {
-            _downloader.EnsureInBackground("enhanced");
+            _downloader.EnsureInBackground(OcrModelCatalog.EnhancedLanguageTag);
             return null;
         }
 
-        var directory = _downloader.GetLanguageModelDirectory("enhanced");
+        var directory = _downloader.GetLanguageModelDirectory(OcrModelCatalog.EnhancedLanguageTag);
         var modelPath = Path.Combine(directory, "PP-OCRv6_rec_medium.onnx");
         var keysPath = Path.Combine(directory, "ppocrv6_dict.txt");
         var recognizer = new TextRecognizer();
@@ -1446,7 +1437,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
     private bool IsKoreanModelAvailable()
     {
-        return _downloader.IsLanguageModelReady("ko") || HasLegacyKoreanModelFiles();
+        return _downloader.IsLanguageModelReady(OcrModelCatalog.KoreanLanguageTag) || HasLegacyKoreanModelFiles();
     }
 
     private static bool HasLegacyKoreanModelFiles()
@@ -1529,20 +1520,20 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         SKBitmap? binarized = null;
         try
         {
-            var rawLine = RecognizeCropLine(recognizer, crop);
+            var bestLine = RecognizeCropLine(recognizer, crop);
             // Tall crops skip preprocessing and use only the raw and band-scanned readings.
             if (!HandwritingPreprocessingEnabled || crop.Height > MaxSingleRecognitionHeight)
             {
-                return rawLine;
+                return bestLine;
             }
 
             preprocessed = CreatePreprocessedCrop(crop);
             if (preprocessed is not null)
             {
                 var preprocessedLine = CreateEnhancedLine(recognizer.GetTextLine(preprocessed));
-                if (ShouldUsePreprocessedLine(rawLine, preprocessedLine))
+                if (ShouldUsePreprocessedLine(bestLine, preprocessedLine))
                 {
-                    rawLine = preprocessedLine;
+                    bestLine = preprocessedLine;
                 }
                 preprocessed.Dispose();
                 preprocessed = null;
@@ -1553,13 +1544,13 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             if (binarized is not null)
             {
                 var binarizedLine = CreateEnhancedLine(recognizer.GetTextLine(binarized));
-                if (ShouldUsePreprocessedLine(rawLine, binarizedLine))
+                if (ShouldUsePreprocessedLine(bestLine, binarizedLine))
                 {
-                    rawLine = binarizedLine;
+                    bestLine = binarizedLine;
                 }
             }
 
-            return rawLine;
+            return bestLine;
         }
         finally
         {
@@ -1584,7 +1575,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
     private const int MaxSingleRecognitionHeight = 240;
     private const int BandScanHeight = 200;
-    private const int BandScanOverlap = 100;
+    private const int BandScanStep = 100;
 
     /// <summary>
     /// Overlapping 200px bands, stepping by 100px. For example, a height of 450 gives bands 0-200,
@@ -1593,7 +1584,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
     private static EnhancedLine? RecognizeWithBandScanning(TextRecognizer recognizer, SKBitmap crop)
     {
         EnhancedLine? best = null;
-        for (var top = 0; top < crop.Height; top += BandScanOverlap)
+        for (var top = 0; top < crop.Height; top += BandScanStep)
         {
             var bottom = Math.Min(crop.Height, top + BandScanHeight);
             if (bottom - top < 40)
@@ -1658,8 +1649,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             canvas.Clear(SKColors.White);
             canvas.DrawBitmap(
                 crop,
-                new SKRect(0, 0, width, height),
-                (SKPaint?)null);
+                new SKRect(0, 0, width, height));
             return upscaled;
         }
         catch
@@ -1935,7 +1925,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
 
         // If raw produced Latin letters, check against the English dictionary to see
         // whether the pre-processed version introduced garbling.
-        if (EnglishWordLookup is not null && ContainsLatinToken(rawLine.Text))
+        if (EnglishWordLookup is not null && ContainsLowercaseLatinLetter(rawLine.Text))
         {
             var rawLatinTokens = CountLatinTokens(rawLine.Text);
             // This needs at least 60% of the raw Latin token count, with a minimum of 1. For
@@ -1959,7 +1949,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         return preprocessedConfidence > rawConfidence;
     }
 
-    private static bool ContainsLatinToken(string text)
+    private static bool ContainsLowercaseLatinLetter(string text)
     {
         return text.Any(character => character is >= 'a' and <= 'z');
     }
@@ -1992,8 +1982,8 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
                 continue;
             }
             // Only all-lowercase tokens are checked against the dictionary.
-            var allLatin = token.All(c => c is >= 'a' and <= 'z');
-            if (allLatin && !EnglishWordLookup!(token))
+            var allLowercase = token.All(c => c is >= 'a' and <= 'z');
+            if (allLowercase && !EnglishWordLookup!(token))
             {
                 unknown++;
             }
@@ -2098,7 +2088,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         }
 
         // Latin text: prefer the line with fewer unknown English words.
-        if (EnglishWordLookup is not null && ContainsLatinToken(enhancedLine.Text))
+        if (EnglishWordLookup is not null && ContainsLowercaseLatinLetter(enhancedLine.Text))
         {
             var primaryLatinTokens = CountLatinTokens(primaryText);
             var enhancedLatinTokens = CountLatinTokens(enhancedLine.Text);
@@ -2126,7 +2116,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
             return true;
         }
 
-        // When the small engine was itself unsure, accept an enhanced line that is at least as confident.
+        // When the primary engine was itself unsure, accept an enhanced line that is at least as confident.
         return primaryConfidence.Value < 0.6f && enhancedConfidence >= primaryConfidence.Value;
     }
 
@@ -2555,8 +2545,8 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         }
 
         var primaryScriptCount = primaryText.Count(character => IsScriptCharacter(languageTag, character));
-        var primaryCjkLikeCount = primaryText.Count(character => IsHanCharacter(character) || IsKanaCharacter(character) || IsLatinCharacter(character) || IsGreekCharacter(character));
-        if (primaryScriptCount == 0 && primaryCjkLikeCount >= 3)
+        var primaryBaseScriptCount = primaryText.Count(character => IsHanCharacter(character) || IsKanaCharacter(character) || IsLatinCharacter(character) || IsGreekCharacter(character));
+        if (primaryScriptCount == 0 && primaryBaseScriptCount >= 3)
         {
             return false;
         }
@@ -2636,8 +2626,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
         var scriptTag = selected.UsedScriptLanguageTag;
         if (scriptTag is not null)
         {
-            var scriptName = GetScriptEngineDisplayName(scriptTag);
-            return $"{baseName} + {scriptName} PP-OCRv5";
+            return $"{baseName} + {GetScriptEngineDisplayName(scriptTag)} PP-OCRv5";
         }
         if (selected.UsedEnhancedRecognizer)
         {
@@ -2670,7 +2659,7 @@ internal sealed partial class PaddleOcrService : ILocalOcrService, IDisposable, 
     /// </summary>
     private static bool ShouldRouteToKoreanRecognizer(TextBlock block)
     {
-        if (IsOcrModelDisabled("ko")) { return false; }
+        if (IsOcrModelDisabled(OcrModelCatalog.KoreanLanguageTag)) { return false; }
 
         var text = block.Text?.Trim() ?? string.Empty;
         if (text.Any(IsHangulCharacter))
