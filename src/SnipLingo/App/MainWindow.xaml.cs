@@ -208,7 +208,7 @@ public partial class MainWindow : Window
 
     public event EventHandler? MinimizedToTray;
 
-    internal void ShowTranslationPageForPreview()
+    internal void ShowTranslationPage()
     {
         NavigationList.SelectedIndex = 1;
     }
@@ -782,16 +782,16 @@ public partial class MainWindow : Window
             }
 
             // When Alt is held, WPF reports Key.System and puts the real key in SystemKey.
-            var captureKey = eventArgs.Key == Key.System ? eventArgs.SystemKey : eventArgs.Key;
+            var recordedKey = eventArgs.Key == Key.System ? eventArgs.SystemKey : eventArgs.Key;
             // A modifier pressed alone does nothing while recording. Recording waits for a
             // non-modifier key.
-            if (IsModifierKey(captureKey))
+            if (IsModifierKey(recordedKey))
                 return;
 
-            var captureModifiers = ToHotkeyModifiers(Keyboard.Modifiers);
+            var recordedModifiers = ToHotkeyModifiers(Keyboard.Modifiers);
             // A hotkey must contain at least one modifier. Recording stays active until one is
             // pressed.
-            if (captureModifiers == HotkeyModifiers.None || captureKey == Key.None)
+            if (recordedModifiers == HotkeyModifiers.None || recordedKey == Key.None)
             {
                 OpenSettingsHotkeyStatus.Text = "请至少同时按下 Ctrl、Alt、Shift 或 Win 中的一个";
                 return;
@@ -799,15 +799,15 @@ public partial class MainWindow : Window
 
             // The open-settings hotkey may not repeat the capture hotkey. The check uses the
             // pending capture hotkey, not the saved one.
-            if (captureModifiers == _pendingHotkeyModifiers
-                && string.Equals(captureKey.ToString(), _pendingHotkeyKey, StringComparison.OrdinalIgnoreCase))
+            if (recordedModifiers == _pendingHotkeyModifiers
+                && string.Equals(recordedKey.ToString(), _pendingHotkeyKey, StringComparison.OrdinalIgnoreCase))
             {
                 OpenSettingsHotkeyStatus.Text = "不能与框选快捷键相同";
                 return;
             }
 
-            _pendingOpenSettingsHotkeyModifiers = captureModifiers;
-            _pendingOpenSettingsHotkeyKey = captureKey.ToString();
+            _pendingOpenSettingsHotkeyModifiers = recordedModifiers;
+            _pendingOpenSettingsHotkeyKey = recordedKey.ToString();
             FinishOpenSettingsHotkeyRecording(cancelled: false);
             return;
         }
@@ -944,7 +944,7 @@ public partial class MainWindow : Window
             {
                 SettingsValidationNoticeText.Text = error!;
                 SettingsValidationNotice.Visibility = Visibility.Visible;
-                ShowTranslationPageForPreview();
+                ShowTranslationPage();
             }
             return;
         }
@@ -1054,7 +1054,7 @@ public partial class MainWindow : Window
         // The fade target is the solid colour, or the last gradient stop of a gradient. The
         // original brush is put back once the fade completes, so the button ends up with its exact
         // original background.
-        var currentColor = originalBackground switch
+        var originalColor = originalBackground switch
         {
             SolidColorBrush solidBrush => solidBrush.Color,
             LinearGradientBrush gradientBrush when gradientBrush.GradientStops.Count > 0
@@ -1064,13 +1064,13 @@ public partial class MainWindow : Window
 
         // No colour can be derived from other brush types, so the original brush is restored at
         // once.
-        if (currentColor is null)
+        if (originalColor is null)
         {
             SaveButton.Background = originalBackground;
             return;
         }
 
-        var anim = new ColorAnimation(currentColor.Value, TimeSpan.FromMilliseconds(120))
+        var anim = new ColorAnimation(originalColor.Value, TimeSpan.FromMilliseconds(120))
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
@@ -1256,8 +1256,8 @@ public partial class MainWindow : Window
                 .Where(model => !model.IsEnabled)
                 .Select(model => model.LanguageTag))
             .Where(tag =>
-                !string.Equals(tag, "enhanced", StringComparison.OrdinalIgnoreCase) &&
-                !string.Equals(tag, "tiny", StringComparison.OrdinalIgnoreCase))
+                !string.Equals(tag, OcrModelCatalog.EnhancedLanguageTag, StringComparison.OrdinalIgnoreCase) &&
+                !string.Equals(tag, OcrModelCatalog.TinyLanguageTag, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
@@ -1267,8 +1267,8 @@ public partial class MainWindow : Window
     /// CollectDisabledOcrModels.
     /// </summary>
     private static bool IsUserVisibleOcrModel(OcrLanguageModelStatus status) =>
-        !string.Equals(status.LanguageTag, "enhanced", StringComparison.OrdinalIgnoreCase) &&
-        !string.Equals(status.LanguageTag, "tiny", StringComparison.OrdinalIgnoreCase);
+        !string.Equals(status.LanguageTag, OcrModelCatalog.EnhancedLanguageTag, StringComparison.OrdinalIgnoreCase) &&
+        !string.Equals(status.LanguageTag, OcrModelCatalog.TinyLanguageTag, StringComparison.OrdinalIgnoreCase);
 
     private static IReadOnlyList<OcrLanguageModelStatus> CreateDefaultOcrModelStatuses()
     {
@@ -1630,7 +1630,7 @@ public partial class MainWindow : Window
             .. languages.Select(language => new TargetLanguageOption(language.Code, language.Name))
         ];
         TargetLanguageModeCombo.ItemsSource = _targetLanguageOptions;
-        TargetLanguageModeCombo.SelectedItem = SelectTargetLanguageOption(code);
+        TargetLanguageModeCombo.SelectedItem = FindTargetLanguageOption(code);
         UpdateTargetLanguageHint();
 
         if (scrollOffset > 0 && ContentScrollViewer is not null)
@@ -1646,10 +1646,10 @@ public partial class MainWindow : Window
 
         TargetLanguageModeCombo.SelectedItem = settings.UseAutomaticTargetLanguage
             ? _targetLanguageOptions[0]
-            : SelectTargetLanguageOption(settings.TargetLanguageCode);
+            : FindTargetLanguageOption(settings.TargetLanguageCode);
     }
 
-    private TargetLanguageOption SelectTargetLanguageOption(string? code)
+    private TargetLanguageOption FindTargetLanguageOption(string? code)
     {
         if (code is null)
         {

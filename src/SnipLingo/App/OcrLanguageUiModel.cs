@@ -61,7 +61,7 @@ public sealed class OcrLanguageUiModel : INotifyPropertyChanged
     /// "bo", which keeps it visible.
     /// </summary>
     public Visibility EnableCheckVisibility =>
-        IsBuiltIn && !LanguageTag.Equals("bo", StringComparison.OrdinalIgnoreCase)
+        IsBuiltIn && !LanguageTag.Equals(OcrModelCatalog.TibetanLanguageTag, StringComparison.OrdinalIgnoreCase)
             ? Visibility.Collapsed
             : Visibility.Visible;
 

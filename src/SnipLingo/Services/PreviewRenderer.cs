@@ -50,7 +50,7 @@ internal static class PreviewRenderer
         {
             if (window is MainWindow mainWindow)
             {
-                mainWindow.ShowTranslationPageForPreview();
+                mainWindow.ShowTranslationPage();
             }
             else if (window is OnboardingWindow onboardingWindow)
             {

@@ -42,7 +42,7 @@ internal partial class OnboardingWindow : Window
         _hotkeyModifiers = settings.HotkeyModifiers;
         _hotkeyKey = settings.HotkeyKey;
         // Order matters. At this point no provider is selected yet, so the list is built for
-        // Offline. Setting the provider a few lines below raises SelectionChanged, which rebuilds
+        // Auto. Setting the provider a few lines below raises SelectionChanged, which rebuilds
         // the list for the real provider; the saved language is chosen from that list.
         RebuildTargetLanguageOptions();
         TranslationProviderCombo.ItemsSource = TranslationProviderOption.All;
@@ -76,7 +76,7 @@ internal partial class OnboardingWindow : Window
         YandexApiKeyBox.Password = credentials.YandexApiKey;
         HotkeyRecorder.Content = HotkeyText.Format(_hotkeyModifiers, _hotkeyKey);
         StartWithWindowsCheck.IsChecked = settings.StartWithWindows;
-        WindowEffects.Configure(this, settings.Theme, useActiveAppearance: false, hasCaption: true);
+        WindowEffects.Configure(this, settings.Theme, useMicaBackdrop: false, hasCaption: true);
         UpdateTranslationProviderFields();
     }
 
@@ -526,7 +526,7 @@ internal partial class OnboardingWindow : Window
                 .Select(language => new TargetLanguageOption(language.Code, language.Name)));
         TargetLanguageModeCombo.ItemsSource = _targetLanguageOptions;
         // Lookup is by code, never by instance, since every rebuild creates new records.
-        TargetLanguageModeCombo.SelectedItem = SelectTargetLanguageOption(selectedCode);
+        TargetLanguageModeCombo.SelectedItem = FindTargetLanguageOption(selectedCode);
         UpdateTargetLanguageHint();
     }
 
@@ -537,10 +537,10 @@ internal partial class OnboardingWindow : Window
             return;
         TargetLanguageModeCombo.SelectedItem = settings.UseAutomaticTargetLanguage
             ? _targetLanguageOptions[0]
-            : SelectTargetLanguageOption(settings.TargetLanguageCode);
+            : FindTargetLanguageOption(settings.TargetLanguageCode);
     }
 
-    private TargetLanguageOption SelectTargetLanguageOption(string? code)
+    private TargetLanguageOption FindTargetLanguageOption(string? code)
     {
         // A null code means the automatic entry, which is always index 0.
         if (code is null)
