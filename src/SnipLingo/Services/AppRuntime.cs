@@ -265,7 +265,7 @@ internal sealed class AppRuntime : IDisposable
                 }
                 // The 10,000-character limit matches the message shown to the user. The same limit
                 // is enforced when merging, inside TryAppendSourcePart.
-                if (ocrResult.Text.Length > 10_000)
+                if (ocrResult.Text.Length > TranslationRequest.MaximumTextLength)
                 {
                     loadingCancellation?.Cancel();
                     resultWindow.ShowError(ResultWindowState.OcrFailed, "选区文字过多", "单次最多翻译 10,000 个字符，请缩小选区。");
@@ -552,9 +552,9 @@ internal sealed class AppRuntime : IDisposable
     /// </summary>
     private static void MigrateLegacyDataDirectory()
     {
-        var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        var legacy = Path.Combine(roaming, "ScreenLingo");
-        var current = Path.Combine(roaming, "SnipLingo");
+        var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        var legacy = Path.Combine(localAppData, "ScreenLingo");
+        var current = Path.Combine(localAppData, "SnipLingo");
         if (!Directory.Exists(legacy)) return;
         try
         {
@@ -1007,10 +1007,9 @@ internal sealed class AppRuntime : IDisposable
         {
             providers.Add(TranslationProviderKind.NiuTrans);
         }
-        providers = providers
+        return providers
             .Where(provider => provider is TranslationProviderKind.TencentCloud or TranslationProviderKind.BaiduGeneral or TranslationProviderKind.NiuTrans)
             .ToList();
-        return providers;
     }
 
     /// <summary>
@@ -1365,9 +1364,9 @@ internal sealed class AppRuntime : IDisposable
         // Dispose runs before Shutdown so windows close while the runtime is marked disposed.
         // Shutdown is skipped if the dispatcher is already shutting down.
         Dispose();
-        var nativeApplication = Application.Current;
-        if (nativeApplication is not null && !nativeApplication.Dispatcher.HasShutdownStarted)
-            nativeApplication.Shutdown();
+        var application = Application.Current;
+        if (application is not null && !application.Dispatcher.HasShutdownStarted)
+            application.Shutdown();
     }
 
     private async Task TranslateIntoWindowAsync(
@@ -2127,10 +2126,10 @@ internal sealed class AppRuntime : IDisposable
             try
             {
                 await _backendClient.RefreshBootstrapAsync(cancellationToken).ConfigureAwait(true);
-                var snapshot = _backendClient.Bootstrap;
-                if (snapshot is null)
+                var bootstrap = _backendClient.Bootstrap;
+                if (bootstrap is null)
                     return new ConnectionTestResult(false, TranslationFailureKind.Network, "无法连接后台服务器。");
-                return snapshot.NiuTransProxyEnabled
+                return bootstrap.NiuTransProxyEnabled
                     ? new ConnectionTestResult(true, Note: "官方小牛翻译可用（未填写本地凭据，将使用官方额度）")
                     : new ConnectionTestResult(false, null, "后台尚未配置小牛号池。");
             }

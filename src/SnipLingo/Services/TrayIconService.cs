@@ -164,14 +164,13 @@ internal sealed class TrayIconService : IDisposable
     /// </summary>
     private static ToolStripMenuItem CreateItem(string text, Bitmap glyph, bool dark)
     {
-        var item = new ToolStripMenuItem(text)
+        return new ToolStripMenuItem(text)
         {
             Image = glyph,
             ImageScaling = ToolStripItemImageScaling.None,
             ForeColor = dark ? Color.FromArgb(235, 235, 235) : Color.FromArgb(30, 32, 36),
             Padding = new Padding(4, 2, 4, 2)
         };
-        return item;
     }
 
     private static ToolStripSeparator CreateSeparator(bool dark) => new()

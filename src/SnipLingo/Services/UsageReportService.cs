@@ -174,7 +174,7 @@ internal sealed class UsageReportService : IDisposable
 
     private static bool IsTransient(HttpStatusCode statusCode)
     {
-        // 401 and every 5xx are retried. Any other status drops the report.
+        // 401, 408, 429 and every 5xx are retried. Any other status drops the report.
         return statusCode is HttpStatusCode.Unauthorized
             or HttpStatusCode.RequestTimeout
             or HttpStatusCode.TooManyRequests

@@ -113,12 +113,12 @@ internal sealed class WindowsOcrService : ILocalOcrService, IDisposable
         var best = rankedCandidates.FirstOrDefault()
             ?? throw new OcrUnavailableException("无法启动 Windows 离线 OCR 引擎。", canInstall: true);
         var text = best.Text.Trim();
-        var confidence = IsLikelyLowConfidence(best, normalized.Scale, rankedCandidates);
+        var isLikelyLowConfidence = IsLikelyLowConfidence(best, normalized.Scale, rankedCandidates);
 
         return new OcrTextResult(
             text,
             best.LanguageTag,
-            confidence,
+            isLikelyLowConfidence,
             [.. languages.Select(language => language.LanguageTag)],
             "Windows OCR",
             null,
@@ -329,14 +329,14 @@ internal sealed class WindowsOcrService : ILocalOcrService, IDisposable
 
         // Word heights are divided by the resize scale, so the 10-pixel check below measures the
         // original capture, not the enlarged copy.
-        var lineHeights = best.Result.Lines
+        var wordHeights = best.Result.Lines
             .SelectMany(line => line.Words)
             .Select(word => word.BoundingRect.Height / Math.Max(scale, 0.01))
             .Order()
             .ToArray();
         // With no words the median is MaxValue, so only the replacement and gap tests can flag the
         // result.
-        var medianHeight = lineHeights.Length == 0 ? double.MaxValue : lineHeights[lineHeights.Length / 2];
+        var medianHeight = wordHeights.Length == 0 ? double.MaxValue : wordHeights[wordHeights.Length / 2];
         var replacementCount = text.Count(character => character == '\uFFFD');
         var alternative = rankedCandidates.Skip(1).FirstOrDefault(candidate =>
             !string.IsNullOrWhiteSpace(candidate.Text));

@@ -8,7 +8,7 @@ using SnipLingo.Capture;
 using SnipLingo.Infrastructure;
 using DrawingPoint = System.Drawing.Point;
 using DrawingRectangle = System.Drawing.Rectangle;
-using DrawingScreen = System.Windows.Forms.Screen;
+using WinFormsScreen = System.Windows.Forms.Screen;
 using WinFormsCursor = System.Windows.Forms.Cursor;
 
 namespace SnipLingo.Windows;
@@ -20,13 +20,13 @@ internal partial class CaptureOverlayWindow : Window
     /// this window only renders and forwards input.
     /// </summary>
     private readonly CaptureCoordinator _coordinator;
-    private readonly DrawingScreen _screen;
+    private readonly WinFormsScreen _screen;
     private bool _closingSafely;
     private bool _selectionAppeared;
 
     public CaptureOverlayWindow(
         CaptureCoordinator coordinator,
-        DrawingScreen screen,
+        WinFormsScreen screen,
         System.Windows.Media.Imaging.BitmapSource frozenImage,
         bool isInputWindow)
     {

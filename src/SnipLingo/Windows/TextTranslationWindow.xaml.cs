@@ -153,8 +153,8 @@ internal partial class TextTranslationWindow : Window
             return;
         }
 
-        // AI mode forces the Llm provider; machine mode uses the configured provider, or NiuTrans
-        // when that is the Llm one.
+        // AI mode forces the OpenAiCompatible provider; machine mode uses the configured provider,
+        // or NiuTrans when that is the OpenAiCompatible one.
         var provider = AiModeButton.IsChecked == true
             ? TranslationProviderKind.OpenAiCompatible
             : _runtime.Settings.TranslationProvider == TranslationProviderKind.OpenAiCompatible
