@@ -39,9 +39,15 @@ public sealed class IflytekTranslationClientTests
             request.Headers.GetValues("Authorization").Single());
         var json = JsonDocument.Parse(body).RootElement;
         Assert.Equal("xf-app", json.GetProperty("common").GetProperty("app_id").GetString());
-        Assert.Equal("auto", json.GetProperty("business").GetProperty("from").GetString());
+        Assert.Equal("cn", json.GetProperty("business").GetProperty("from").GetString());
         Assert.Equal("ja", json.GetProperty("business").GetProperty("to").GetString());
         Assert.Equal("你好", Encoding.UTF8.GetString(Convert.FromBase64String(json.GetProperty("data").GetProperty("text").GetString()!)));
+
+        // A Chinese target is no Chinese-to-Chinese request: the text goes out as English.
+        var (toChinese, toChineseHandler) = Create("""{"code":0,"data":{"result":{"trans_result":{"dst":"你好"}}}}""");
+        await toChinese.TranslateAsync(Provider, "Hello", "zh-CN");
+        var business = JsonDocument.Parse(Assert.Single(toChineseHandler.Requests).Body).RootElement.GetProperty("business");
+        Assert.Equal(("en", "cn"), (business.GetProperty("from").GetString(), business.GetProperty("to").GetString()));
     }
 
     [Fact]

@@ -195,8 +195,9 @@ public sealed class IflytekTranslationClient : ITranslationClient
             .ToString("ddd, dd MMM yyyy HH:mm:ss 'GMT'", CultureInfo.InvariantCulture);
         var payload = new ItransPayload(
             new ItransCommon(appId),
-            // Source "auto" leaves language detection to the service.
-            new ItransBusiness("auto", targetLanguage),
+            // The service does not detect the source language: text is sent as Chinese, and as
+            // English when Chinese is the target, which is what the app asks Chinese for.
+            new ItransBusiness(targetLanguage == "cn" ? "en" : "cn", targetLanguage),
             new ItransData(Convert.ToBase64String(Encoding.UTF8.GetBytes(sourceText))));
 
         var bodyBytes = JsonSerializer.SerializeToUtf8Bytes(payload);
